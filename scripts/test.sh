@@ -1,0 +1,7 @@
+#!/bin/sh
+# Installs what is missing, builds every project and runs all tests.
+set -e
+cd "$(dirname "$0")/.."
+scripts/install.sh
+dotnet build Program.sln
+dotnet test tests/Tests.csproj --no-build

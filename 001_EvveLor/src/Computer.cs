@@ -190,9 +190,8 @@ namespace EvveLor
             }
             string country = GetOptionalAttributeOrDefault<string>(entry, "c", "");
             string city = GetOptionalAttributeOrDefault<string>(entry, "l", "");
-            // The attribute name is spelled as it stands; the lookup is by that exact string, so
-            // entries carrying a differently spelled attribute fall back to "".
-            string office = GetOptionalAttributeOrDefault<string>(entry, "phyiscalDeliveryOfficeName", "");
+            // An entry without physicalDeliveryOfficeName gets an empty office.
+            string office = GetOptionalAttributeOrDefault<string>(entry, "physicalDeliveryOfficeName", "");
             string owner = GetOptionalAttributeOrDefault<string>(entry, "managedBy", "");
             if (owner != "")
             {

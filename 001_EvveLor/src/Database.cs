@@ -109,6 +109,7 @@ namespace EvveLor
         /// <param name="dbName">Name of the database to connect to</param>
         public Database(string dbName)
         {
+            DatabaseName = dbName;
             var connString = ConnectionStringApi.GetDotNetConnectionString(dbName);
 
             Connection = new SqlConnection(connString);
@@ -318,7 +319,7 @@ namespace EvveLor
                             FROM dbo.group_container
                             WHERE
                                 group_container.domain_id = {domainId} AND
-                                group_container.type = {(int) LdapContainerType.UserGroup};";
+                                group_container.type = {(int) ContainerType.Group};";
             return ReadRecords(sql);
         }
 
@@ -342,7 +343,7 @@ namespace EvveLor
                             JOIN dbo.group_container parent ON parent.id = group_container_parents.parent_id
                             WHERE
                                 child.domain_id = {domainId} AND
-                                child.type = {(int)LdapContainerType.UserGroup};";
+                                child.type = {(int)ContainerType.Group};";
             return ReadRecords(sql);
         }
 
@@ -362,8 +363,8 @@ namespace EvveLor
                             LEFT JOIN group_container parents ON parents.id = group_container_parents.parent_id
                             WHERE
                                 group_container.domain_id={domainId} AND
-                                group_container.type <> {(int)LdapContainerType.Other} AND
-                                group_container.type <> {(int)LdapContainerType.UserGroup}";
+                                group_container.type <> {(int)ContainerType.Custom} AND
+                                group_container.type <> {(int)ContainerType.Group}";
             return ReadRecords(sql);
         }
 

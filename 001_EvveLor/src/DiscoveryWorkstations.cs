@@ -83,7 +83,7 @@ namespace EvveLor
 
                 if (nStatus != 0)
                 {
-                    database.Log(2, 3, string.Format("Unable to enumerate local subnet. Got NetServerEnum error {0}:{1}", (int)nStatus,new Win32Exception(nStatus).Message));
+                    database.Log((LogSource)2, (LogLevel)3, string.Format("Unable to enumerate local subnet. Got NetServerEnum error {0}:{1}", (int)nStatus,new Win32Exception(nStatus).Message));
                     return;
                 }
 
@@ -149,7 +149,7 @@ namespace EvveLor
                    }
                    catch (Exception ex)
                     {
-                        database.Log(2, 3, string.Format("Dns.GetHostAddresses exception message: {0}, host:{1}", ex.Message, wkst.Name));
+                        database.Log((LogSource)2, (LogLevel)3, string.Format("Dns.GetHostAddresses exception message: {0}, host:{1}", ex.Message, wkst.Name));
                     }
                      
 
@@ -289,7 +289,7 @@ namespace EvveLor
                 if (nStatus != 0)
                 {
                     Console.WriteLine("Unable to enumerate local subnet. Got NetServerEnum error {0}:{1}", (int)nStatus, new Win32Exception(nStatus).Message);
-                    database.Log(2, 3, string.Format("Unable to enumerate local subnet. Got NetServerEnum error {0}:{1}", (int)nStatus, new Win32Exception(nStatus).Message));
+                    database.Log((LogSource)2, (LogLevel)3, string.Format("Unable to enumerate local subnet. Got NetServerEnum error {0}:{1}", (int)nStatus, new Win32Exception(nStatus).Message));
                     return;
                 }
 
@@ -324,7 +324,7 @@ namespace EvveLor
             {
                 // Any failure ends discovery for all remaining domains; computers already added to
                 // computerList stay there.
-                database.Log(2, 3, string.Format("NetworkComputersDiscovery exception message: {0}", ex.Message));
+                database.Log((LogSource)2, (LogLevel)3, string.Format("NetworkComputersDiscovery exception message: {0}", ex.Message));
                 return;
             }
             finally

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using static Welnevik.SyslogType;
 
 namespace EvveLor
 {

@@ -1,6 +1,5 @@
 using System.ServiceProcess;
-using System.Configuration.Install;
-using NDesk.Options;
+using Mono.Options;
 using System;
 
 namespace EvveLor

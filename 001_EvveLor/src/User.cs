@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.DirectoryServices.Protocols;
 using System.Linq;
 using System.Security.Principal;
-using static Welnevik.SyslogType;
 
 namespace EvveLor
 {

@@ -420,7 +420,7 @@ namespace Welnevik.DistinguishedNameParser
                                 }
                                 else
                                 {
-                                    if (unescapedChar.IsSpecialChar())
+                                    if (unescapedChar.IsSpecialChar() || unescapedChar == '\\' || unescapedChar == '"')
                                     {
                                         valueBuilder.Append('\\');
                                     }

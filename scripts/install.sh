@@ -1,7 +1,7 @@
 #!/bin/sh
 # Installs the system packages the parts need (Debian 12, as root). Safe to run again.
 set -e
-PACKAGES="mono-runtime libmono-system-io-compression4.0-cil libmono-system-io-compression-filesystem4.0-cil libmono-system-xml-linq4.0-cil libmono-system-core4.0-cil"
+PACKAGES="mono-runtime libmono-system-io-compression4.0-cil libmono-system-io-compression-filesystem4.0-cil libmono-system-xml-linq4.0-cil libmono-system-core4.0-cil libmono-system-xml4.0-cil"
 missing=""
 for p in $PACKAGES; do
     dpkg -s "$p" >/dev/null 2>&1 || missing="$missing $p"

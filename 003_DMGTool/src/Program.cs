@@ -16,6 +16,8 @@ namespace DMGTool
 
         static int Main(string[] args)
         {
+            DiscUtils.Setup.SetupHelper.RegisterAssembly(typeof(CDReader).Assembly);
+            DiscUtils.Setup.SetupHelper.RegisterAssembly(typeof(Disk).Assembly);
             // Each command returns 0 on success and 1 on failure. The command name is matched
             // case-insensitively, and a wrong argument count also returns 1.
             if (args.Length == 3 && args[0].ToLower() == "open")
@@ -151,7 +153,7 @@ namespace DMGTool
                     // Volumes that could not be read are skipped so that the remaining ones can
                     // still be listed.
                     if (lvInfo.Status == LogicalVolumeStatus.Failed) { continue; }
-                    DiscUtils.FileSystemInfo[] fileSystemInfos = FileSystemManager.DetectDefaultFileSystems(lvInfo);
+                    DiscUtils.FileSystemInfo[] fileSystemInfos = FileSystemManager.DetectFileSystems(lvInfo);
                     foreach (DiscUtils.FileSystemInfo fsInfo in fileSystemInfos)
                     {
                         using (DiscUtils.DiscFileSystem fileSystem = fsInfo.Open(lvInfo))
@@ -167,7 +169,7 @@ namespace DMGTool
                 // the listing above walks every volume. A path taken from another volume fails to
                 // open here, and the whole extraction is aborted.
                 LogicalVolumeInfo vol = volManMac.GetLogicalVolumes()[0];
-                DiscUtils.FileSystemInfo fsInfo2 = FileSystemManager.DetectDefaultFileSystems(vol)[0];
+                DiscUtils.FileSystemInfo fsInfo2 = FileSystemManager.DetectFileSystems(vol)[0];
                 DiscFileSystem fs = fsInfo2.Open(vol);
                 foreach (string str in files)
                 {
@@ -247,7 +249,7 @@ namespace DMGTool
             string prefix = root.EndsWith(sep) ? root : root + sep;
             // Resolving both paths with GetFullPath collapses ".." segments, so an entry like
             // "..\x" cannot land outside the destination folder.
-            string full = Path.GetFullPath(Path.Combine(root, relative));
+            string full = Path.GetFullPath(Path.Combine(root, relative.TrimStart('\\')));
             // A trailing separator is added before comparing so that a sibling such as "out2" does
             // not pass the prefix check for "out", and so the root folder itself still matches.
             string check = full.EndsWith(sep) ? full : full + sep;
@@ -315,7 +317,7 @@ namespace DMGTool
                 // The image path is the full path with the source root removed. For a root of
                 // "C:\pkg" and a file "C:\pkg\a\b.txt" it becomes "\a\b.txt". This relies on
                 // basePath being the exact FullName prefix.
-                builder.AddFile(fi.FullName.Substring(basePath.Length), fi.FullName);
+                builder.AddFile(fi.FullName.Substring(basePath.Length).Replace(Path.DirectorySeparatorChar, '\\'), fi.FullName);
             }
 
             // Only files are added, so empty directories are not carried into the image.

@@ -2,6 +2,8 @@
 # Installs the system packages the parts need (Debian 12, as root). Safe to run again.
 set -e
 PACKAGES="mono-runtime libmono-system-io-compression4.0-cil libmono-system-io-compression-filesystem4.0-cil libmono-system-xml-linq4.0-cil libmono-system-core4.0-cil"
+# EvveLor's services: Samba AD DC, ldap-utils (ldapsearch), Redis, openssl (the lab CA)
+PACKAGES="$PACKAGES samba samba-ad-dc samba-ad-provision samba-dsdb-modules ldb-tools ldap-utils redis-server openssl"
 missing=""
 for p in $PACKAGES; do
     dpkg -s "$p" >/dev/null 2>&1 || missing="$missing $p"

@@ -4,4 +4,5 @@ set -e
 cd "$(dirname "$0")/.."
 scripts/install.sh
 dotnet build Program.sln
+scripts/services.sh
 dotnet test tests/Tests.csproj --no-build

@@ -132,7 +132,6 @@ EOF
 }
 
 if [ ! -f "$SAMBA/sample-added" ]; then
-    ! alive "$SAMBA/samba.pid" || kill "$(cat "$SAMBA/samba.pid")"
     rm -rf "$SAMBA"
     samba-tool domain provision --realm=$REALM --domain=$DOMAIN --adminpass="$ADMIN_PASS" --server-role=dc \
         --dns-backend=NONE --targetdir="$SAMBA" --option="interfaces=lo" --option="bind interfaces only=yes" \
@@ -152,11 +151,13 @@ fi
 echo "Samba AD: ldap://127.0.0.1:389 and ldaps://127.0.0.1:636, base $BASE_DN, $ADMIN_USER, CA $TLS/ca.pem"
 
 # --- DAS stand-in (built by dotnet build Program.sln) ---
-if ! alive "$RUN/das.pid"; then
+das_answers() { bash -c "exec 3<>/dev/tcp/127.0.0.1/$DAS_PORT" 2>/dev/null; }
+if ! alive "$RUN/das.pid" || ! das_answers; then
+    ! alive "$RUN/das.pid" || kill "$(cat "$RUN/das.pid")"   # running on another port
     [ -f "$DAS_DLL" ] || dotnet build Program.sln
     setsid nohup dotnet "$DAS_DLL" "$DAS_PORT" > "$RUN/das.log" 2>&1 < /dev/null &
     echo $! > "$RUN/das.pid"
-    wait_for bash -c "exec 3<>/dev/tcp/127.0.0.1/$DAS_PORT"
+    wait_for das_answers
 fi
 echo "DAS stand-in: 127.0.0.1:$DAS_PORT (log $RUN/das.log)"
 

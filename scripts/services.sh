@@ -163,7 +163,7 @@ echo "DAS stand-in: 127.0.0.1:$DAS_PORT (log $RUN/das.log)"
 
 # --- Databases (SQL Server stand-in): added with that stand-in; daemon_ports' WELNEVIK_DAS row
 # takes $DAS_PORT, the ldap row 127.0.0.1, $BASE_DN, $ADMIN_USER / $ADMIN_PASS and cert_file $TLS/ca.pem.
-# Made only when missing, beside EvveLor.dll: FCEMS/WELNEVIK.db (site "lab") and FCEMS/WELNEVIK_lab.db
+# Made only when missing, beside EvveLor.dll: FCEMS/WELNEVIK.db (site "root") and FCEMS/WELNEVIK_root.db
 # (one ldap row, over ldaps); remove them to make them anew.
 EVVELOR_BIN=001_EvveLor/bin/Debug/net10.0
 DB=$EVVELOR_BIN/FCEMS
@@ -172,14 +172,14 @@ if [ ! -f "$DB/WELNEVIK.db" ]; then
     sqlite3 "$DB/WELNEVIK.db.new" <<EOF2
 .read stubs/SqlServer/schema.sql
 .parameter set @das_port $DAS_PORT
-INSERT INTO vdom (name) VALUES ('lab');
+INSERT INTO vdom (name) VALUES ('root');
 INSERT INTO daemon_ports (name, port) VALUES ('WELNEVIK_DAS', @das_port);
 INSERT INTO logsource (source_id, level) VALUES (2, 'Info');
 EOF2
     mv "$DB/WELNEVIK.db.new" "$DB/WELNEVIK.db"
 fi
-if [ ! -f "$DB/WELNEVIK_lab.db" ]; then
-    sqlite3 "$DB/WELNEVIK_lab.db.new" <<EOF2
+if [ ! -f "$DB/WELNEVIK_root.db" ]; then
+    sqlite3 "$DB/WELNEVIK_root.db.new" <<EOF2
 .read stubs/SqlServer/schema.sql
 .parameter set @basedn "'$BASE_DN'"
 .parameter set @user "'$ADMIN_USER'"
@@ -190,6 +190,6 @@ INSERT INTO ldap (host, port, basedn, user, pass, protocol, cert_file, sync_mins
 INSERT INTO email_alert_types (type, enabled) VALUES ('domain_sync_failure', 1);
 INSERT INTO logsource (source_id, level) VALUES (2, 'Info');
 EOF2
-    mv "$DB/WELNEVIK_lab.db.new" "$DB/WELNEVIK_lab.db"
+    mv "$DB/WELNEVIK_root.db.new" "$DB/WELNEVIK_root.db"
 fi
-echo "Databases: $DB/WELNEVIK.db (site lab, DAS port $DAS_PORT), $DB/WELNEVIK_lab.db (ldaps://127.0.0.1:636)"
+echo "Databases: $DB/WELNEVIK.db (site root, DAS port $DAS_PORT), $DB/WELNEVIK_root.db (ldaps://127.0.0.1:636)"

@@ -178,5 +178,25 @@ namespace Tests
             Assert.Equal("(objectGUID=" + string.Concat(guid.ToByteArray().Select(x => "\\" + x.ToString("X2"))) + ")", filter);
             Assert.Equal(filter, LdapHelpers.GetObjectGuidFilter(guid.ToString(), false));
         }
+
+        [Fact]
+        public void SyncThreadsWorkOnlyForLiveLdaps()
+        {
+            Exception other = null;
+            var thread = new System.Threading.Thread(() => other = Record.Exception(LdapHelpers.AssertThreadLdapExists));
+            thread.Start();
+            thread.Join();
+            Assert.IsType<InvalidOperationException>(other);
+
+            LdapHelpers.SetThreadLdapId(Service.WorkZone.Ldap, 77);
+            Assert.Throws<InvalidOperationException>(LdapHelpers.AssertThreadLdapExists);
+            Service.LiveLdapIds[77] = "77";
+            LdapHelpers.AssertThreadLdapExists();
+            // A computer worker that ends frees the named slot; the LDAP's other threads keep their id.
+            System.Threading.Thread.FreeNamedDataSlot("SyncToken");
+            LdapHelpers.AssertThreadLdapExists();
+            Service.LiveLdapIds.TryRemove(77, out _);
+            Assert.Throws<InvalidOperationException>(LdapHelpers.AssertThreadLdapExists);
+        }
     }
 }

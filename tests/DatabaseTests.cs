@@ -40,20 +40,7 @@ namespace Tests
         }
 
         /// <summary>Runs SQL on FCEMS/name.db with @p0, @p1... bound to the values; returns the rows as "a|b" lines.</summary>
-        static string Exec(string name, string sql, params object[] values)
-        {
-            using var connection = new SqliteConnection("Data Source=" + Path.Combine(Folder, name + ".db"));
-            connection.Open();
-            using var cmd = connection.CreateCommand();
-            cmd.CommandText = sql;
-            for (int i = 0; i < values.Length; i++)
-                cmd.Parameters.AddWithValue("@p" + i, values[i] ?? DBNull.Value);
-            using var reader = cmd.ExecuteReader();
-            var rows = new List<string>();
-            while (reader.Read())
-                rows.Add(string.Join("|", Enumerable.Range(0, reader.FieldCount).Select(reader.GetValue)));
-            return string.Join("\n", rows);
-        }
+        static string Exec(string name, string sql, params object[] values) => Tools.Sql(Path.Combine(Folder, name + ".db"), sql, values);
 
         /// <summary>A DAS on a free local port, named in WELNEVIK's daemon_ports; answers each line with Reply.</summary>
         sealed class Das : IDisposable

@@ -9,7 +9,6 @@ using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading;
 using EvveLor;
-using Microsoft.Data.Sqlite;
 using Xunit;
 
 namespace Tests
@@ -47,6 +46,7 @@ namespace Tests
             int dasPort = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             Start(Das, Path.Combine(Tools.Root, "stubs", "Das", "bin", "Debug", "net10.0"), "Das.dll", dasPort.ToString());
+            WaitFor(() => Listening(dasPort), "the DAS stand-in to listen");
 
             string schema = File.ReadAllText(Path.Combine(Dir, "schema.sql"));
             Sql("WELNEVIK", schema + "INSERT INTO vdom (name) VALUES ('root'); INSERT INTO logsource (source_id, level) VALUES (2, 'Info');" +
@@ -69,8 +69,6 @@ namespace Tests
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
             processes.Add(process);
-            if (lines == Das)
-                WaitFor(() => Listening(int.Parse(args[1])), "the DAS stand-in to listen");
         }
 
         static bool Listening(int port)
@@ -118,22 +116,7 @@ namespace Tests
         }
 
         /// <summary>Runs SQL on FCEMS/db.db with @p0, @p1... bound; returns the rows as "a|b" lines.</summary>
-        public string Sql(string db, string sql, params object[] values)
-        {
-            using var connection = new SqliteConnection("Pooling=False;Data Source=" + Path.Combine(Dir, "FCEMS", db + ".db"));
-            connection.Open();
-            using var cmd = connection.CreateCommand();
-            cmd.CommandText = sql;
-            for (int i = 0; i < values.Length; i++)
-                cmd.Parameters.AddWithValue("@p" + i, values[i]);
-            using var reader = cmd.ExecuteReader();
-            var rows = new List<string>();
-            do
-                while (reader.Read())
-                    rows.Add(string.Join("|", Enumerable.Range(0, reader.FieldCount).Select(reader.GetValue)));
-            while (reader.NextResult());
-            return string.Join("\n", rows);
-        }
+        public string Sql(string db, string sql, params object[] values) => Tools.Sql(Path.Combine(Dir, "FCEMS", db + ".db"), sql, values);
 
         /// <summary>The DAS stand-in's messages of that model and operation.</summary>
         public List<string> DasMessages(string model, string operation) =>

@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using Microsoft.Data.Sqlite;
 
 namespace Tests
 {
@@ -37,6 +40,24 @@ namespace Tests
             string output = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
             return (process.ExitCode, output + stderr.Result);
+        }
+
+        /// <summary>Runs SQL on a SQLite database file with @p0, @p1... bound to the values; returns the rows as "a|b" lines.</summary>
+        public static string Sql(string file, string sql, params object[] values)
+        {
+            using var connection = new SqliteConnection("Pooling=False;Data Source=" + file);
+            connection.Open();
+            using var cmd = connection.CreateCommand();
+            cmd.CommandText = sql;
+            for (int i = 0; i < values.Length; i++)
+                cmd.Parameters.AddWithValue("@p" + i, values[i] ?? DBNull.Value);
+            using var reader = cmd.ExecuteReader();
+            var rows = new List<string>();
+            do
+                while (reader.Read())
+                    rows.Add(string.Join("|", Enumerable.Range(0, reader.FieldCount).Select(reader.GetValue)));
+            while (reader.NextResult());
+            return string.Join("\n", rows);
         }
     }
 }

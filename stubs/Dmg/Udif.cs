@@ -101,9 +101,9 @@ namespace DiscUtils.Dmg
             byte[] koly = ReadAt(file.Length - SectorSize, SectorSize);
             if (Encoding.ASCII.GetString(koly, 0, 4) != "koly")
                 throw new InvalidDataException("Not a UDIF image: no koly trailer");
-            long dataForkOffset = BigEndian64(koly, 24);
-            long xmlOffset = BigEndian64(koly, 216), xmlLength = BigEndian64(koly, 224);
-            _length = BigEndian64(koly, 492) * SectorSize;
+            long dataForkOffset = EndianUtilities.ToInt64BigEndian(koly, 24);
+            long xmlOffset = EndianUtilities.ToInt64BigEndian(koly, 216), xmlLength = EndianUtilities.ToInt64BigEndian(koly, 224);
+            _length = EndianUtilities.ToInt64BigEndian(koly, 492) * SectorSize;
             if (xmlLength == 0)
                 throw new InvalidDataException("UDIF image without an XML property list");
 
@@ -127,12 +127,12 @@ namespace DiscUtils.Dmg
         {
             if (mish.Length < 204 || Encoding.ASCII.GetString(mish, 0, 4) != "mish")
                 throw new InvalidDataException("UDIF blkx entry is not a mish block table");
-            long firstSector = BigEndian64(mish, 8), dataOffset = BigEndian64(mish, 24);
-            uint count = BigEndian32(mish, 200);
+            long firstSector = EndianUtilities.ToInt64BigEndian(mish, 8), dataOffset = EndianUtilities.ToInt64BigEndian(mish, 24);
+            uint count = EndianUtilities.ToUInt32BigEndian(mish, 200);
             for (int i = 0; i < count; i++)
             {
                 int p = 204 + 40 * i;
-                uint type = BigEndian32(mish, p);
+                uint type = EndianUtilities.ToUInt32BigEndian(mish, p);
                 if (type == Comment || type == Last)
                     continue;
                 if (type != ZeroFill && type != Raw && type != Ignored && type != Zlib)
@@ -141,10 +141,10 @@ namespace DiscUtils.Dmg
                 chunks.Add(new Chunk
                 {
                     Type = type,
-                    Start = (firstSector + BigEndian64(mish, p + 8)) * SectorSize,
-                    Length = BigEndian64(mish, p + 16) * SectorSize,
-                    StoredOffset = dataForkOffset + dataOffset + BigEndian64(mish, p + 24),
-                    StoredLength = BigEndian64(mish, p + 32),
+                    Start = (firstSector + EndianUtilities.ToInt64BigEndian(mish, p + 8)) * SectorSize,
+                    Length = EndianUtilities.ToInt64BigEndian(mish, p + 16) * SectorSize,
+                    StoredOffset = dataForkOffset + dataOffset + EndianUtilities.ToInt64BigEndian(mish, p + 24),
+                    StoredLength = EndianUtilities.ToInt64BigEndian(mish, p + 32),
                 });
             }
         }
@@ -222,10 +222,6 @@ namespace DiscUtils.Dmg
                 done += n;
             return done;
         }
-
-        private static uint BigEndian32(byte[] b, int p) => (uint)(b[p] << 24 | b[p + 1] << 16 | b[p + 2] << 8 | b[p + 3]);
-
-        private static long BigEndian64(byte[] b, int p) => (long)((ulong)BigEndian32(b, p) << 32 | BigEndian32(b, p + 4));
 
         public override long Seek(long offset, SeekOrigin origin)
         {

@@ -7,20 +7,20 @@ namespace Ini
 {
     public class IniFile
     {
-        public string Path { get; }
+        private readonly string path;
 
         [DllImport("kernel32")]
         private static extern int GetPrivateProfileString(string section, string key, string def, StringBuilder retVal, int size, string filePath);
 
         public IniFile(string path)
         {
-            Path = path;
+            this.path = path;
         }
 
         public string IniReadValue(string section, string key)
         {
             var value = new StringBuilder(255);
-            GetPrivateProfileString(section, key, "", value, 255, Path);
+            GetPrivateProfileString(section, key, "", value, 255, path);
             return value.ToString();
         }
     }

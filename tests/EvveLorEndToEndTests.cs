@@ -181,6 +181,7 @@ namespace Tests
             Lab.Add(ad, $"CN={again},{ou}", UserAttributes(again));
             Lab.Add(ad, $"CN={stays},{inner}", UserAttributes(stays));
             Lab.Add(ad, $"CN={Tag}PC1,{inner}", ComputerAttributes(Tag + "PC1"));
+            Lab.Add(ad, $"CN={Tag}PC3,{ou}", ComputerAttributes(Tag + "PC3").Append(("physicalDeliveryOfficeName", "Paris")).ToArray());
             try
             {
                 using var lab = new Lab("ldap", 389, Lab.BaseDn);
@@ -204,7 +205,7 @@ namespace Tests
                 string users = lab.Sql("WELNEVIK_root", "SELECT name, ext_name, email, office, city, country, manager, employee_id FROM Users ORDER BY name");
                 Assert.Contains("alice|Alice Martin|alice@lab.local|Paris|Paris|FR|Bob Stone|E1001", users);
                 Assert.DoesNotContain("dave", users);
-                Assert.Equal($"{Tag}PC1|Microsoft Windows 11 Pro|Inner\nMAC01|Mac OS X 10.15|Sales\nWS01|Microsoft Windows 10 Pro|Europe", lab.Sql("WELNEVIK_root",
+                Assert.Equal($"{Tag}PC1|Microsoft Windows 11 Pro|Inner\n{Tag}PC3|Microsoft Windows 11 Pro|{Tag}\nMAC01|Mac OS X 10.15|Sales\nWS01|Microsoft Windows 10 Pro|Europe", lab.Sql("WELNEVIK_root",
                     "SELECT d.host, d.os_version, c.name FROM Devices d JOIN group_container c ON c.id = d.group_container_id WHERE d.host <> 'VM' ORDER BY d.host"));
                 Assert.Equal("ws01.lab.local|Paris|Alice Martin", lab.Sql("WELNEVIK_root", "SELECT dnshostname, office, owner FROM Devices WHERE host = 'WS01'"));
                 Assert.Equal(lab.Sql("WELNEVIK_root", "SELECT count(*) FROM Devices"), lab.DasMessages("DEVICES", "UPDATE").Count.ToString());
@@ -220,6 +221,8 @@ namespace Tests
                 Lab.Add(ad, $"CN={again},{ou}", UserAttributes(again));
                 ad.SendRequest(new DeleteRequest($"CN={Tag}PC1,{inner}"));
                 Lab.Add(ad, $"CN={Tag}PC2,{ou}", ComputerAttributes(Tag + "PC2"));
+                ad.SendRequest(new ModifyDNRequest($"CN={Tag}PC3,{ou}", inner, $"CN={Tag}PC3"));
+                ad.SendRequest(new ModifyRequest($"CN={Tag}PC3,{inner}", DirectoryAttributeOperation.Replace, "physicalDeliveryOfficeName", "Lyon"));
                 Lab.Rename(ad, inner, "OU=Renamed");
                 lab.Refresh();
                 lab.WaitForSync(2);
@@ -231,7 +234,9 @@ namespace Tests
                 string newAgainId = lab.Sql("WELNEVIK_root", "SELECT id FROM Users WHERE name = @p0", again);
                 Assert.NotEqual(againId, newAgainId);
                 Assert.Equal(newAgainId, lab.Sql("WELNEVIK_root", "SELECT user_id FROM client_users WHERE uid = 'CL2'"));
-                Assert.Equal(Tag + "PC2", lab.Sql("WELNEVIK_root", "SELECT host FROM Devices WHERE host LIKE @p0", Tag + "%"));
+                Assert.Equal($"{Tag}PC2|{Tag}\n{Tag}PC3|Renamed", lab.Sql("WELNEVIK_root",
+                    "SELECT d.host, c.name FROM Devices d JOIN group_container c ON c.id = d.group_container_id WHERE d.host LIKE @p0 ORDER BY d.host", Tag + "%"));
+                Assert.Equal("Lyon", lab.Sql("WELNEVIK_root", "SELECT office FROM Devices WHERE host = @p0", Tag + "PC3"));
 
                 Assert.Contains($"\"ids\": [\"{pc1Id}\"]", Assert.Single(lab.DasMessages("DOMAIN_DEVICES", "DELETE_MULTIPLE_BY_INT_ID")));
                 Assert.All(lab.DasMessages("GALDAVIA_CLIENT", "UPDATE_MULTIPLE_BY_STR_ID"), m => Assert.Contains("\"ids\": [\"CL1\"]", m));
@@ -241,6 +246,7 @@ namespace Tests
                 Assert.Contains(remaps, m => m.Contains($"\"id\": \"CL2::0::{againId}\"") && m.Contains($"machine_user_id\\\":{newAgainId}"));
                 Assert.Contains(remaps, m => m.Contains($"\"id\": \"CL2::{againId}::0\"") && m.Contains($"auth_user_id\\\":{newAgainId}"));
                 Assert.Contains(lab.DasMessages("DEVICES", "UPDATE"), m => m.Contains(Tag + "PC2"));
+                Assert.Equal(2, lab.DasMessages("DEVICES", "UPDATE").Count(m => m.Contains(Tag + "PC3")));
             }
             finally
             {

@@ -75,7 +75,7 @@ namespace EvveLor
                 return false;
             }
 
-            if (this == other)
+            if (ReferenceEquals(this, other))
             {
                 return true;
             }

@@ -56,7 +56,7 @@ namespace Tests
                 port, baseDn, password ?? AdminPassword, protocol, File.ReadAllBytes(CaFile));
         }
 
-        void Start(List<string> lines, string dir, params string[] args)
+        Process Start(List<string> lines, string dir, params string[] args)
         {
             var info = new ProcessStartInfo("dotnet") { WorkingDirectory = dir, RedirectStandardOutput = true, RedirectStandardError = true };
             foreach (string arg in args)
@@ -69,6 +69,7 @@ namespace Tests
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
             processes.Add(process);
+            return process;
         }
 
         static bool Listening(int port)
@@ -85,8 +86,18 @@ namespace Tests
             }
         }
 
-        /// <summary>Starts EvveLor in console mode.</summary>
-        public void StartEvveLor() => Start(Output, Dir, "EvveLor.dll", "-d");
+        /// <summary>Starts EvveLor in console mode, or in service mode without -d.</summary>
+        public Process StartEvveLor(List<string> output = null, bool serviceMode = false) =>
+            serviceMode ? Start(output ?? Output, Dir, "EvveLor.dll") : Start(output ?? Output, Dir, "EvveLor.dll", "-d");
+
+        /// <summary>Waits for a process to end; returns its exit code.</summary>
+        public int WaitForExit(Process process)
+        {
+            WaitFor(() => process.HasExited, "EvveLor to end");
+            process.WaitForExit();
+            return process.ExitCode;
+        }
+
 
         /// <summary>Waits for the count-th end of a sync (finished or failed) on EvveLor's console.</summary>
         public void WaitForSync(int count) =>
@@ -247,6 +258,11 @@ namespace Tests
                 Assert.Contains(remaps, m => m.Contains($"\"id\": \"CL2::{againId}::0\"") && m.Contains($"auth_user_id\\\":{newAgainId}"));
                 Assert.Contains(lab.DasMessages("DEVICES", "UPDATE"), m => m.Contains(Tag + "PC2"));
                 Assert.Equal(2, lab.DasMessages("DEVICES", "UPDATE").Count(m => m.Contains(Tag + "PC3")));
+
+                // A second instance, now that the first has worked a while, is still refused.
+                var second = new List<string>();
+                Assert.Equal(255, lab.WaitForExit(lab.StartEvveLor(second)));
+                Assert.Contains(Lab.Lines(second), l => l.Contains("Another instance is running."));
             }
             finally
             {

@@ -149,11 +149,14 @@ namespace EvveLor
 
         #region ***** Singleton Check *****
 
+        // Held for the life of the process, so that the collector never closes it
+        private static System.Threading.Mutex singletonMutex = null;
+
         // Detect if another instance is running
         private static bool AnotherInstanceRunning()
         {
             bool created;
-            System.Threading.Mutex mutex = new System.Threading.Mutex(
+            singletonMutex = new System.Threading.Mutex(
                     false,
                     Config.SingletonMutexName,
                     out created);

@@ -48,10 +48,16 @@ namespace Tests
             Start(Das, Path.Combine(Tools.Root, "stubs", "Das", "bin", "Debug", "net10.0"), "Das.dll", dasPort.ToString());
             WaitFor(() => Listening(dasPort), "the DAS stand-in to listen");
 
-            string schema = File.ReadAllText(Path.Combine(Dir, "schema.sql"));
-            Sql("WELNEVIK", schema + "INSERT INTO vdom (name) VALUES ('root'); INSERT INTO logsource (source_id, level) VALUES (2, 'Info');" +
+            Sql("WELNEVIK", File.ReadAllText(Path.Combine(Dir, "schema.sql")) + "INSERT INTO logsource (source_id, level) VALUES (2, 'Info');" +
                 "INSERT INTO daemon_ports (name, port) VALUES ('WELNEVIK_DAS', @p0)", dasPort);
-            Sql("WELNEVIK_root", schema + "INSERT INTO email_alert_types (type, enabled) VALUES ('domain_sync_failure', 1);" +
+            AddSite("root", protocol, port, baseDn, password);
+        }
+
+        /// <summary>Adds a site whose database holds one ldap row, with the lab's CA as its cert_file.</summary>
+        public void AddSite(string site, string protocol, int port, string baseDn, string password = null)
+        {
+            Sql("WELNEVIK", "INSERT INTO vdom (name) VALUES (@p0)", site);
+            Sql("WELNEVIK_" + site, File.ReadAllText(Path.Combine(Dir, "schema.sql")) + "INSERT INTO email_alert_types (type, enabled) VALUES ('domain_sync_failure', 1);" +
                 "INSERT INTO ldap (id, host, port, basedn, user, pass, protocol, cert_file, sync_mins) VALUES (1, '127.0.0.1', @p0, @p1, 'Administrator@lab.local', @p2, @p3, @p4, 60)",
                 port, baseDn, password ?? AdminPassword, protocol, File.ReadAllBytes(CaFile));
         }
@@ -119,10 +125,11 @@ namespace Tests
             }
         }
 
-        /// <summary>Makes the LDAP due and asks for a scan at once, as the README says.</summary>
-        public void Refresh()
+        /// <summary>Makes the sites' LDAPs due and asks for a scan at once, as the README says.</summary>
+        public void Refresh(IEnumerable<string> sites = null)
         {
-            Sql("WELNEVIK_root", "UPDATE ldap SET last_enumerated = NULL");
+            foreach (string site in sites ?? new[] { "root" })
+                Sql("WELNEVIK_" + site, "UPDATE ldap SET last_enumerated = NULL");
             new NotificationHelper().SendNotification(NotificationHelper.EvveLorRefreshEvent, "now");
         }
 
@@ -271,16 +278,26 @@ namespace Tests
         }
     
 
-        [Theory]
-        [InlineData("ldaps", 636, Lab.BaseDn)]
-        [InlineData("STARTTLS", 389, "")]
-        public void SyncsOverTlsWithTheRowsCertificateAndFindsAnEmptyBaseDn(string protocol, int port, string baseDn)
+        [Fact]
+        public void SyncsSitesAtOnceOverTlsWithOneCertificateAndFindsAnEmptyBaseDn()
         {
-            using var lab = new Lab(protocol, port, baseDn);
+            const int Sites = 8, Rounds = 3;
+            using var lab = new Lab("ldaps", 636, Lab.BaseDn);
+            for (int i = 1; i < Sites; i++)
+                lab.AddSite("site" + i, i % 2 == 0 ? "ldaps" : "STARTTLS", i % 2 == 0 ? 636 : 389, i == 1 ? "" : Lab.BaseDn);
+            var sites = new[] { "root" }.Concat(Enumerable.Range(1, Sites - 1).Select(i => "site" + i)).ToList();
             lab.StartEvveLor();
-            lab.WaitForSync(1);
-            Assert.Equal("100||0|" + Lab.BaseDn, lab.Sql("WELNEVIK_root", "SELECT sync_progress, error_msg, ldap_error_code, basedn FROM ldap"));
-            Assert.Equal("MAC01", lab.Sql("WELNEVIK_root", "SELECT host FROM Devices WHERE host = 'MAC01'"));
+            for (int round = 1; round <= Rounds; round++)
+            {
+                if (round > 1)
+                    lab.Refresh(sites);
+                lab.WaitForSync(round * Sites);
+                foreach (string site in sites)
+                {
+                    Assert.Equal(site + "|100||0|" + Lab.BaseDn, lab.Sql("WELNEVIK_" + site, "SELECT @p0, sync_progress, error_msg, ldap_error_code, basedn FROM ldap", site));
+                    Assert.Equal("MAC01", lab.Sql("WELNEVIK_" + site, "SELECT host FROM Devices WHERE host = 'MAC01'"));
+                }
+            }
         }
 
         [Fact]

@@ -97,7 +97,15 @@ namespace EvveLor
             Directory.CreateDirectory(directory);
             foreach (var certificate in certificates)
             {
-                File.WriteAllText(Path.Combine(directory, certificate.Thumbprint + ".pem"), certificate.ExportCertificatePem() + "\n");
+                // Connections that share the folder may be reading the file, so it is written
+                // only once, through a temporary file moved into place, and never truncated.
+                string path = Path.Combine(directory, certificate.Thumbprint + ".pem");
+                if (!File.Exists(path))
+                {
+                    string temporary = path + "." + Guid.NewGuid().ToString("N");
+                    File.WriteAllText(temporary, certificate.ExportCertificatePem() + "\n");
+                    File.Move(temporary, path, true);
+                }
             }
             return directory;
         }

@@ -305,13 +305,14 @@ namespace Tests
         {
             using var lab = new Lab("ldap", 389, Lab.BaseDn, "wrong password");
             lab.StartEvveLor();
-            lab.WaitForSync(1);
+            // The row and the alert are written after the failure's log line.
+            lab.WaitFor(() => lab.Sql("WELNEVIK_root", "SELECT count(*) FROM ldap_sync_error_alert") == "1", "alert 1");
             Assert.Equal("The supplied credential is invalid.|49|0", lab.Sql("WELNEVIK_root", "SELECT error_msg, ldap_error_code, enumerating FROM ldap"));
 
             // A host that does not answer.
             lab.Sql("WELNEVIK_root", "UPDATE ldap SET port = 1");
             lab.Refresh();
-            lab.WaitForSync(2);
+            lab.WaitFor(() => lab.Sql("WELNEVIK_root", "SELECT count(*) FROM ldap_sync_error_alert") == "2", "alert 2");
             Assert.Equal("The LDAP server is unavailable.|81|0", lab.Sql("WELNEVIK_root", "SELECT error_msg, ldap_error_code, enumerating FROM ldap"));
             Assert.Equal("1|The supplied credential is invalid.|49\n1|The LDAP server is unavailable.|81", lab.Sql("WELNEVIK_root", "SELECT ldap_id, error_msg, error_code FROM ldap_sync_error_alert ORDER BY id"));
             Assert.Contains("Failed to enumerate", lab.Sql("WELNEVIK_root", "SELECT group_concat(message) FROM log WHERE level = 3"));

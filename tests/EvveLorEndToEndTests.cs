@@ -104,7 +104,6 @@ namespace Tests
             return process.ExitCode;
         }
 
-
         /// <summary>Waits for the count-th end of a sync (finished or failed) on EvveLor's console.</summary>
         public void WaitForSync(int count) =>
             WaitFor(() => Lines(Output).Count(l => l.Contains("Finished enumeration of") || l.Contains("Failed to enumerate")) >= count, $"sync {count}");
@@ -297,6 +296,27 @@ namespace Tests
                     Assert.Equal(site + "|100||0|" + Lab.BaseDn, lab.Sql("WELNEVIK_" + site, "SELECT @p0, sync_progress, error_msg, ldap_error_code, basedn FROM ldap", site));
                     Assert.Equal("MAC01", lab.Sql("WELNEVIK_" + site, "SELECT host FROM Devices WHERE host = 'MAC01'"));
                 }
+            }
+        }
+
+        [Fact]
+        public void StopsInServiceModeWhileASyncRuns()
+        {
+            // A directory that takes the connection and never answers keeps the sync running.
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            try
+            {
+                using var lab = new Lab("ldap", ((IPEndPoint)silent.LocalEndpoint).Port, Lab.BaseDn);
+                var evveLor = lab.StartEvveLor(serviceMode: true);
+                lab.WaitFor(() => Lab.Lines(lab.Output).Any(l => l.Contains("Starting enumeration")), "the sync to start");
+                Process.Start("kill", "-TERM " + evveLor.Id).WaitForExit();
+                Assert.Equal(0, lab.WaitForExit(evveLor));
+                Assert.Contains(Lab.Lines(lab.Output), l => l.Contains("Service stopped"));
+            }
+            finally
+            {
+                silent.Stop();
             }
         }
 

@@ -727,8 +727,9 @@ namespace EvveLor
                 Thread.Sleep(100);
             }
 
+            // Thread.Abort is not supported on .NET; a background thread ends with the process.
             if (thread.IsAlive)
-                thread.Abort();
+                thread.IsBackground = true;
         }
         // https://stackoverflow.com/questions/1249476/how-to-stop-abort-the-execution-of-a-stored-procedure-in-sql-server-from-net
         protected override void OnStop()

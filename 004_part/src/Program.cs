@@ -11,10 +11,11 @@ public class Program
         {
             const string log_directory = "logs";
 
+            // A fresh GUID name keeps the temp file from colliding with another file.
+            string tempFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+
             try
             {
-                // A fresh GUID name keeps the temp file from colliding with another file.
-                string tempFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
 
                 if (File.Exists(tempFile))
                     File.Delete(tempFile);
@@ -43,16 +44,19 @@ public class Program
                     stream.WriteLine(ex.ToString());
                 }
 
+                // A partly written archive is not left behind in the temp folder.
+                File.Delete(tempFile);
+
                 // This is a failure return because there were parameters to the function
                 Win32Exception w32ex = ex as Win32Exception;
                 
-                // A Win32 error wrapped one level deep is also reported by its code; any other
-                // failure returns -2.
+                // A Win32 error wrapped one level deep is also reported by its native error code;
+                // any other failure returns -2.
                 if (w32ex == null)
                     w32ex = ex.InnerException as Win32Exception;
                 
                 if (w32ex != null)
-                    return w32ex.ErrorCode;
+                    return w32ex.NativeErrorCode;
                 
                 return -2;
             }

@@ -5,7 +5,9 @@ using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using System.Xml.Linq;
+using DiscUtils;
 using DiscUtils.Iso9660;
+using DiscUtils.Partitions;
 using Xunit;
 
 namespace Tests
@@ -56,6 +58,37 @@ namespace Tests
             Assert.Contains(@"sub\big.bin", output);
             Assert.Equal("alpha", File.ReadAllText(Path.Combine(dir, "out", "a.txt")));
             Assert.Equal(big, File.ReadAllBytes(Path.Combine(dir, "out", "sub", "big.bin")));
+        }
+
+        [Fact]
+        public void OpenListsEveryPartitionAndExtractsTheFirstFileSystem()
+        {
+            string dir = Tools.TempDir();
+            byte[] first = Iso("a.txt", "alpha"), second = Iso(@"b\c.txt", "beta");
+            var disk = new MemoryStream(new byte[64 * 512 + first.Length + second.Length]);
+            var table = BiosPartitionTable.Initialize(disk, Geometry.FromCapacity(disk.Length));
+            table.CreatePrimaryBySector(64, 64 + first.Length / 512 - 1, BiosPartitionTypes.Fat32Lba, false);
+            table.CreatePrimaryBySector(64 + first.Length / 512, disk.Length / 512 - 1, BiosPartitionTypes.Fat32Lba, false);
+            disk.Position = 64 * 512;
+            disk.Write(first);
+            disk.Write(second);
+            File.WriteAllBytes(Path.Combine(dir, "in.dmg"), Udif(disk.ToArray()));
+
+            var (code, output) = Run(dir, "open", Path.Combine(dir, "in.dmg"), Path.Combine(dir, "out"));
+
+            Assert.True(code == 0, output);
+            Assert.Contains(@"b\c.txt", output);
+            Assert.Equal("alpha", File.ReadAllText(Path.Combine(dir, "out", "a.txt")));
+            Assert.False(Directory.Exists(Path.Combine(dir, "out", "b")));
+        }
+
+        static byte[] Iso(string path, string content)
+        {
+            var builder = new CDBuilder();
+            builder.AddFile(path, Encoding.ASCII.GetBytes(content));
+            var iso = new MemoryStream();
+            builder.Build().CopyTo(iso);
+            return iso.ToArray();
         }
 
         [Fact]

@@ -139,12 +139,18 @@ namespace DMGTool
         }
         private static bool open(string sourceDmg, string destFolder)
         {
+            VirtualDisk disk = null;
+            DiscFileSystem fs = null;
             try
             {
                 List<string> files = new List<string>();
+                // The first file system listed is the one extracted: its volume, and how many of
+                // the listed paths come from it.
+                LogicalVolumeInfo vol = null;
+                int firstFileSystemPaths = 0;
                 VolumeManager volManMac = new VolumeManager();
                 // The empty strings are passed as the remaining two OpenDisk arguments.
-                VirtualDisk disk = VirtualDisk.OpenDisk(sourceDmg, "DMG", FileAccess.Read, "", "");
+                disk = VirtualDisk.OpenDisk(sourceDmg, "DMG", FileAccess.Read, "", "");
                 volManMac.AddDisk(disk);
 
                 //Print out all the files in the DMG - Handles case when the DMG contains serval file systems (partitions)
@@ -160,18 +166,21 @@ namespace DMGTool
                         {
                             EnumDir(fileSystem.Root, files);
                         }
+                        if (vol == null)
+                        {
+                            vol = lvInfo;
+                            firstFileSystemPaths = files.Count;
+                        }
                     }
                 }
 
                 //Extract the files
                 DebugLog("OpenDMG 3");
-                // Extraction reads only the first file system of the first logical volume, while
-                // the listing above walks every volume. A path taken from another volume fails to
-                // open here, and the whole extraction is aborted.
-                LogicalVolumeInfo vol = volManMac.GetLogicalVolumes()[0];
+                // Extraction reads only the first file system listed above, so only the paths
+                // listed from it are extracted; the other volumes are listed only.
                 DiscUtils.FileSystemInfo fsInfo2 = FileSystemManager.DetectFileSystems(vol)[0];
-                DiscFileSystem fs = fsInfo2.Open(vol);
-                foreach (string str in files)
+                fs = fsInfo2.Open(vol);
+                foreach (string str in files.GetRange(0, firstFileSystemPaths))
                 {
                     if (isPathValid(str))
                     {
@@ -207,9 +216,10 @@ namespace DMGTool
                                     using (FileStream fileToWriteTo = new FileStream(target, FileMode.Create, FileAccess.ReadWrite))
                                     {
                                         PumpStreams(sFile, fileToWriteTo);
-                                        // The using block only disposes the output stream.
-                                        // Clearing sFile here leaves the input stream open when
-                                        // the finally block runs.
+                                        // The using block only disposes the output stream, so
+                                        // the input stream is disposed here; clearing sFile keeps
+                                        // the finally block from disposing it again.
+                                        sFile.Dispose();
                                         sFile = null;
                                     }
                                 }
@@ -234,6 +244,13 @@ namespace DMGTool
             {
                 DebugLog(ex.ToString());
                 return false;
+            }
+            finally
+            {
+                if (fs != null)
+                    fs.Dispose();
+                if (disk != null)
+                    disk.Dispose();
             }
             return true;
         }
@@ -274,7 +291,7 @@ namespace DMGTool
         private static void EnumDir(DiscDirectoryInfo dirInfo, List<string> files)
         {
             DebugLog(String.Format("{0}", CleanName(dirInfo.FullName)));
-            files.Add(CleanName(dirInfo.FullName));
+            files.Add(dirInfo.FullName);
             DiscDirectoryInfo[] subDirs = dirInfo.GetDirectories();
             foreach (DiscDirectoryInfo subDir in subDirs)
                 EnumDir(subDir, files);
@@ -282,14 +299,14 @@ namespace DMGTool
             foreach (DiscFileInfo fileInfo in fileInfos)
             {
                 DebugLog(String.Format("{0}", CleanName(fileInfo.FullName)));
-                files.Add(CleanName(fileInfo.FullName));
+                files.Add(fileInfo.FullName);
             }
         }
         private static string CleanName(string name)
         {
             // Carriage returns, line feeds and NULs are replaced with '?' so each logged name
-            // stays on one line. A name changed this way no longer matches the entry inside the
-            // image.
+            // stays on one line. Only the logged name is changed; the list of paths to extract
+            // keeps the name as it is in the image.
             if (name.IndexOfAny(BadNameChars) >= 0)
                 return name.Replace('\x000d', '?').Replace('\x000a', '?').Replace('\x0000', '?');
             else

@@ -19,6 +19,7 @@ namespace Tests
             // Hex escapes decode as UTF-8; a decoded special character, '\' or '"' is escaped again.
             Assert.Equal(@"CN=café\,€", Print(@"CN=caf\c3\A9\2C\E2\82\AC"));
             Assert.Equal(@"CN=a\\b\""", Print(@"CN=a\5Cb\22"));
+            Assert.Equal(@"CN=café\,b", Print(@"CN=""caf\C3\A9\,b"""));
             // The Active Directory characters (line feed, carriage return, '/') stay as upper-case hex escapes.
             Assert.Equal(@"CN=a\0A\0D\2Fb/", Print(@"CN=a\0a\0d\2fb/"));
         }

@@ -42,7 +42,7 @@ namespace Welnevik.DistinguishedNameParser
             { STREET.Type, STREET },
             { DC.Type, DC },
             { UID.Type, UID }
-        }.ToImmutableDictionary();
+        }.ToImmutableDictionary(StringComparer.OrdinalIgnoreCase);
 
         private enum ParserState
         {

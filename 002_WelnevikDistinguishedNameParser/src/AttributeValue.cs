@@ -234,18 +234,19 @@ namespace Welnevik.DistinguishedNameParser
                             {
                                 parserState = ParserState.SeekingFirstHexChar;
                             }
-                            else if (quoted)
-                            {
-                                parserState = ParserState.SeekingQuotedChar;
-                            }
                             else if (valueString.Length > (parsingIndex + 1) && valueString[parsingIndex + 1] == '\\')
                             {
                                 parserState = ParserState.SeekingEscapedChar;
                                 valueBuilder.Append('\\');
-                                // The look-ahead backslash is consumed here. It is appended so the
-                                // byte-sequence code below can strip it if the next escape turns
-                                // out not to be hex.
+                                // The look-ahead backslash is consumed here, inside quotes too, so
+                                // consecutive hex escapes are decoded as one byte sequence. It is
+                                // appended so the byte-sequence code below can strip it if the
+                                // next escape turns out not to be hex.
                                 ++parsingIndex;
+                            }
+                            else if (quoted)
+                            {
+                                parserState = ParserState.SeekingQuotedChar;
                             }
                             else
                             {
@@ -450,6 +451,11 @@ namespace Welnevik.DistinguishedNameParser
             if (parserState == ParserState.FoundSeparator)
             {
                 remaining = valueString.Slice(parsingIndex);
+            }
+            else if (parserState == ParserState.SeekingFirstHexChar && valueBuilder.Length == 1)
+            {
+                // A lone "#" at the end of the input is as empty as one followed by a separator.
+                throw new FormatException("The attribute value is empty.");
             }
             else if (parserState == ParserState.SeekingFirstHexChar ||
                 parserState == ParserState.SeekingStringChar ||

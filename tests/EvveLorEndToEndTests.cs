@@ -199,6 +199,7 @@ namespace Tests
             Lab.Add(ad, $"CN={stays},{inner}", UserAttributes(stays));
             Lab.Add(ad, $"CN={Tag}PC1,{inner}", ComputerAttributes(Tag + "PC1"));
             Lab.Add(ad, $"CN={Tag}PC3,{ou}", ComputerAttributes(Tag + "PC3").Append(("physicalDeliveryOfficeName", "Paris")).ToArray());
+            Lab.Add(ad, $"CN={Tag}PC4,{ou}", ComputerAttributes(Tag + "PC4").Append(("networkAddress", "10.0.0.1")).ToArray());
             try
             {
                 using var lab = new Lab("ldap", 389, Lab.BaseDn);
@@ -222,9 +223,10 @@ namespace Tests
                 string users = lab.Sql("WELNEVIK_root", "SELECT name, ext_name, email, office, city, country, manager, employee_id FROM Users ORDER BY name");
                 Assert.Contains("alice|Alice Martin|alice@lab.local|Paris|Paris|FR|Bob Stone|E1001", users);
                 Assert.DoesNotContain("dave", users);
-                Assert.Equal($"{Tag}PC1|Microsoft Windows 11 Pro|Inner\n{Tag}PC3|Microsoft Windows 11 Pro|{Tag}\nMAC01|Mac OS X 10.15|Sales\nWS01|Microsoft Windows 10 Pro|Europe", lab.Sql("WELNEVIK_root",
+                Assert.Equal($"{Tag}PC1|Microsoft Windows 11 Pro|Inner\n{Tag}PC3|Microsoft Windows 11 Pro|{Tag}\n{Tag}PC4|Microsoft Windows 11 Pro|{Tag}\nMAC01|Mac OS X 10.15|Sales\nWS01|Microsoft Windows 10 Pro|Europe", lab.Sql("WELNEVIK_root",
                     "SELECT d.host, d.os_version, c.name FROM Devices d JOIN group_container c ON c.id = d.group_container_id WHERE d.host <> 'VM' ORDER BY d.host"));
                 Assert.Equal("ws01.lab.local|Paris|Alice Martin", lab.Sql("WELNEVIK_root", "SELECT dnshostname, office, owner FROM Devices WHERE host = 'WS01'"));
+                Assert.Equal("10.0.0.1", lab.Sql("WELNEVIK_root", "SELECT ip_addr FROM Devices WHERE host = @p0", Tag + "PC4"));
                 Assert.Equal(lab.Sql("WELNEVIK_root", "SELECT count(*) FROM Devices"), lab.DasMessages("DEVICES", "UPDATE").Count.ToString());
 
                 // Clients and their users on the accounts that will go.
@@ -240,6 +242,7 @@ namespace Tests
                 Lab.Add(ad, $"CN={Tag}PC2,{ou}", ComputerAttributes(Tag + "PC2"));
                 ad.SendRequest(new ModifyDNRequest($"CN={Tag}PC3,{ou}", inner, $"CN={Tag}PC3"));
                 ad.SendRequest(new ModifyRequest($"CN={Tag}PC3,{inner}", DirectoryAttributeOperation.Replace, "physicalDeliveryOfficeName", "Lyon"));
+                ad.SendRequest(new ModifyRequest($"CN={Tag}PC4,{ou}", DirectoryAttributeOperation.Replace, "networkAddress", "10.0.0.2"));
                 Lab.Rename(ad, inner, "OU=Renamed");
                 lab.Refresh();
                 lab.WaitForSync(2);
@@ -251,9 +254,10 @@ namespace Tests
                 string newAgainId = lab.Sql("WELNEVIK_root", "SELECT id FROM Users WHERE name = @p0", again);
                 Assert.NotEqual(againId, newAgainId);
                 Assert.Equal(newAgainId, lab.Sql("WELNEVIK_root", "SELECT user_id FROM client_users WHERE uid = 'CL2'"));
-                Assert.Equal($"{Tag}PC2|{Tag}\n{Tag}PC3|Renamed", lab.Sql("WELNEVIK_root",
+                Assert.Equal($"{Tag}PC2|{Tag}\n{Tag}PC3|Renamed\n{Tag}PC4|{Tag}", lab.Sql("WELNEVIK_root",
                     "SELECT d.host, c.name FROM Devices d JOIN group_container c ON c.id = d.group_container_id WHERE d.host LIKE @p0 ORDER BY d.host", Tag + "%"));
                 Assert.Equal("Lyon", lab.Sql("WELNEVIK_root", "SELECT office FROM Devices WHERE host = @p0", Tag + "PC3"));
+                Assert.Equal("10.0.0.2", lab.Sql("WELNEVIK_root", "SELECT ip_addr FROM Devices WHERE host = @p0", Tag + "PC4"));
 
                 Assert.Contains($"\"ids\": [\"{pc1Id}\"]", Assert.Single(lab.DasMessages("DOMAIN_DEVICES", "DELETE_MULTIPLE_BY_INT_ID")));
                 Assert.All(lab.DasMessages("GALDAVIA_CLIENT", "UPDATE_MULTIPLE_BY_STR_ID"), m => Assert.Contains("\"ids\": [\"CL1\"]", m));

@@ -92,11 +92,8 @@ namespace EvveLor
             bool cityEqual         = City == other.City;
             bool officeEqual       = Office == other.Office;
             bool ownerEqual        = Owner == other.Owner;
-            // The address checks are not equality tests: they hold whenever this side has an
-            // address, and otherwise only when both sides are empty, so a changed address alone
-            // never makes the records differ.
-            bool ipv4Equal         = NetworkAddressIPv4.Length > 0 || (NetworkAddressIPv4.Length == 0 && other.NetworkAddressIPv4.Length == 0);
-            bool ipv6Equal         = NetworkAddressIPv6.Length > 0 || (NetworkAddressIPv6.Length == 0 && other.NetworkAddressIPv6.Length == 0);
+            bool ipv4Equal         = NetworkAddressIPv4 == other.NetworkAddressIPv4;
+            bool ipv6Equal         = NetworkAddressIPv6 == other.NetworkAddressIPv6;
 
             bool result = guidsEqual && parentGuidsEqual && namesEqual && samNamesEqual && dnsEqual && dnsHostNameEqual && osEqual &&
                          OsServicePackEqual && ipv4Equal && ipv6Equal && countryEqual && cityEqual && officeEqual && ownerEqual;

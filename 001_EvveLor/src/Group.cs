@@ -87,23 +87,13 @@ namespace EvveLor
                 Members.SetEquals(other.Members);
         }
 
+        /// <summary>
+        /// Hashes as LdapObject does, the GUID only, since groups are equal by the inherited
+        /// Equals; the name and the members, which can change, are left to ExactlyEquals.
+        /// </summary>
         public override int GetHashCode()
         {
-            // https://stackoverflow.com/a/263416
-            unchecked // Overflow is fine, just wrap in the unchecked block to bypass checks.
-            {
-                int hash = base.GetHashCode();
-                // The name is hashed ignoring case to match the comparison in ExactlyEquals.
-                hash = hash * -1521134295 + StringComparer.OrdinalIgnoreCase.GetHashCode(Name);
-                int membersHash = 0;
-                foreach (var member in Members)
-                {
-                    // Member hashes are summed so the result does not depend on set order.
-                    membersHash += member.GetHashCode();
-                }
-                hash = hash * -1521134295 + membersHash;
-                return hash;
-            }
+            return base.GetHashCode();
         }
 
         public override string ToString()

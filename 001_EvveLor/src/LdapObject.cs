@@ -80,12 +80,9 @@ namespace EvveLor
         public override int GetHashCode()
         {
             int hashCode = -1435045011;
-            // The hash mixes in Dn and ParentGuid although Equals ignores them, so two equal
-            // objects that differ in those fields can get different hash codes and miss each other
-            // in a hash set or dictionary key.
-            hashCode = (hashCode * -1521134295) + StringComparer.OrdinalIgnoreCase.GetHashCode(Dn);
+            // Only the GUID is hashed, as Equals compares only the GUID, so a moved or renamed
+            // entry still finds itself in a hash set or dictionary key.
             hashCode = (hashCode * -1521134295) + EqualityComparer<string>.Default.GetHashCode(Guid);
-            hashCode = (hashCode * -1521134295) + EqualityComparer<string>.Default.GetHashCode(ParentGuid);
             return hashCode;
         }
 

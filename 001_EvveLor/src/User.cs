@@ -192,29 +192,12 @@ namespace EvveLor
         }
 
         /// <summary>
-        /// Hashes every field, the same set ExactlyEquals compares; Equals compares only the base
-        /// identity, so two users can be Equals with different hash codes.
+        /// Hashes as LdapObject does, the GUID only, since Equals compares only the base
+        /// identity; the other fields are left to ExactlyEquals.
         /// </summary>
         public override int GetHashCode()
         {
-            int hashCode = -333769353;
-            hashCode = hashCode * -1521134295 + Dn.GetHashCode();
-            hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(Guid);
-            hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(ParentGuid);
-            hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(Sid);
-            hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(Username);
-            hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(DisplayName);
-            hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(Email);
-            hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(PhoneNumber);
-            hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(Office);
-            hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(Country);
-            hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(City);
-            hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(Title);
-            hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(Department);
-            hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(Company);
-            hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(Manager);
-            hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(EmployeeId);
-            return hashCode;
+            return base.GetHashCode();
         }
 
         /// <summary>

@@ -6,8 +6,10 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using EvveLor;
 using Xunit;
 
@@ -170,6 +172,66 @@ namespace Tests
         }
     }
 
+    /// <summary>A TCP relay to the lab's LDAP on 389 that, after Hold, keeps every request naming "computer" until Release.</summary>
+    sealed class LdapRelay : IDisposable
+    {
+        readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        readonly ManualResetEventSlim released = new ManualResetEventSlim(true);
+        public readonly ManualResetEventSlim Held = new ManualResetEventSlim();
+        public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
+
+        public LdapRelay()
+        {
+            listener.Start();
+            Task.Run(async () =>
+            {
+                while (true)
+                {
+                    var client = await listener.AcceptTcpClientAsync();
+                    var server = new TcpClient();
+                    await server.ConnectAsync(IPAddress.Loopback, 389);
+                    _ = Task.Run(() => Pump(client, server, true));
+                    _ = Task.Run(() => Pump(server, client, false));
+                }
+            });
+        }
+
+        void Pump(TcpClient from, TcpClient to, bool requests)
+        {
+            var buffer = new byte[65536];
+            try
+            {
+                for (int n; (n = from.GetStream().Read(buffer)) > 0;)
+                {
+                    if (requests && !released.IsSet && Encoding.ASCII.GetString(buffer, 0, n).Contains("computer"))
+                    {
+                        Held.Set();
+                        released.Wait();
+                    }
+                    to.GetStream().Write(buffer, 0, n);
+                }
+            }
+            catch (Exception e) when (e is IOException || e is ObjectDisposedException || e is InvalidOperationException)
+            {
+            }
+            to.Close();
+        }
+
+        public void Hold()
+        {
+            Held.Reset();
+            released.Reset();
+        }
+
+        public void Release() => released.Set();
+
+        public void Dispose()
+        {
+            released.Set();
+            listener.Stop();
+        }
+    }
+
     [CollectionDefinition("EvveLor process", DisableParallelization = true)]
     public class EvveLorProcessCollection
     {
@@ -301,6 +363,40 @@ namespace Tests
                     Assert.Equal("MAC01", lab.Sql("WELNEVIK_" + site, "SELECT host FROM Devices WHERE host = 'MAC01'"));
                 }
             }
+        }
+
+        [Fact]
+        public void EndsASyncWhoseLdapGoesOrWhenStoppedDuringTheComputerSearch()
+        {
+            using var relay = new LdapRelay();
+            using var lab = new Lab("ldap", relay.Port, Lab.BaseDn);
+            var evveLor = lab.StartEvveLor();
+            lab.WaitForSync(1);
+            Assert.Equal("MAC01\nWS01", lab.Sql("WELNEVIK_root", "SELECT host FROM Devices WHERE host IN ('MAC01', 'WS01') ORDER BY host"));
+
+            // The ldap row goes while its computers are searched: the next scan drops its ID, and the sync ends.
+            relay.Hold();
+            lab.Refresh();
+            lab.WaitFor(() => relay.Held.IsSet, "the computer search");
+            lab.Sql("WELNEVIK_root", "CREATE TABLE saved AS SELECT * FROM ldap; DELETE FROM ldap");
+            lab.Refresh();
+            lab.WaitFor(() => Lab.Lines(lab.Output).Count(l => l.Contains("Received notification")) == 2, "the second scan");
+            Thread.Sleep(1000);
+            relay.Release();
+            lab.WaitForSync(2);
+            Assert.Contains(Lab.Lines(lab.Output), l => l.Contains("Failed to enumerate") && l.Contains("LDAP ID 1 no longer exists"));
+
+            // Ctrl-C while the computers are searched: the sync ends without taking any computer as deleted.
+            lab.Sql("WELNEVIK_root", "INSERT INTO ldap SELECT * FROM saved");
+            relay.Hold();
+            lab.Refresh();
+            lab.WaitFor(() => relay.Held.IsSet, "the computer search");
+            Process.Start("kill", "-INT " + evveLor.Id).WaitForExit();
+            lab.WaitFor(() => Lab.Lines(lab.Output).Any(l => l.Contains("waiting for enumerator threadpool")), "the worker to stop");
+            relay.Release();
+            lab.WaitFor(() => Lab.Lines(lab.Output).Any(l => l.Contains("threadpool is now idle")), "the sync to end");
+            Assert.Contains(Lab.Lines(lab.Output), l => l.Contains("Failed to enumerate") && l.Contains("The service is stopping"));
+            Assert.Equal("MAC01\nWS01", lab.Sql("WELNEVIK_root", "SELECT host FROM Devices WHERE host IN ('MAC01', 'WS01') ORDER BY host"));
         }
 
         [Fact]

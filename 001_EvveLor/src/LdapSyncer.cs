@@ -439,7 +439,7 @@ namespace EvveLor
             }
 
             // Wait until at least one thread has started (because numThreads may exceed containerCount)
-            while (Interlocked.Read(ref ActiveWorkerThreadCount) == 0 && adItemsQueue.Count > 0)
+            while (Interlocked.Read(ref ActiveWorkerThreadCount) == 0 && adItemsQueue.Count > 0 && Service.Working)
             {
                 Logger.Debug($"Waiting for a thread to become available to enumerate computers in {DomainServer.BaseDn}.");
                 System.Threading.Thread.Sleep(100);
@@ -451,8 +451,9 @@ namespace EvveLor
 
             // Thread messaging
             bool hasWorkerThreadError = false;
-            // Loops until the queue is drained and no worker is still counted as active.
-            while (activeWorkerThreads > 0 || adItemsQueue.Count > 0)
+            // Loops until the queue is drained, or the service stops, and no worker is still
+            // counted as active: on a stop the workers leave the queue as it is.
+            while (activeWorkerThreads > 0 || (adItemsQueue.Count > 0 && Service.Working))
             {
                 System.Threading.Thread.Sleep(10);
                 for (int i = 0; i < workerThreadCount && !hasWorkerThreadError; ++i)
@@ -489,6 +490,11 @@ namespace EvveLor
                     let err = context.Error
                     where err != null
                     select err);
+            }
+            if (!Service.Working)
+            {
+                // The computers found so far are not all of them, so none are taken as deleted.
+                throw new OperationCanceledException($"The service is stopping; the computers in {DomainServer.BaseDn} were not all enumerated.");
             }
 
             Logger.Info($"Finished enumerating computers in {DomainServer.BaseDn}. Found {resultsAggregator.Count} computers.", LogSink.Console | LogSink.File);

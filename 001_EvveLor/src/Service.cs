@@ -502,9 +502,9 @@ namespace EvveLor
 
         private static string GetLdapEnumerationKey(string vdom, string ldapId)
         {
-            // Plain concatenation with no separator: site "ab" with ID 12 and site "a" with ID 212
-            // both give "ab12". The two then share one in-progress flag.
-            return vdom + ldapId;
+            // The separator keeps keys apart: site "ab" with ID 12 gives "ab_12" and site "a" with
+            // ID 212 gives "a_212", so each has its own in-progress flag.
+            return vdom + "_" + ldapId;
         }
 
         public static void WorkThread(Service.WorkZone wz, EventWaitHandle waitHandle)
@@ -512,11 +512,12 @@ namespace EvveLor
             WaitHandle[] waitHandles = new WaitHandle[2];
             waitHandles[0] = waitHandle;
             waitHandles[1] = handleExitEvent;
-            // This list is never cleared, so it collects IDs across every loop and every site.
-            // Once an ID has been seen, the pruning below will not remove it.
+            // The IDs that the sites name in one pass; cleared at the start of each pass, so an ID
+            // that no site names any longer is pruned below.
             List<long> synchronizedServerIds = new List<long>();
             while (Working)
             {
+                synchronizedServerIds.Clear();
                 using (Database aggregateDb = new Database(Config.DbName))
                 {
                     try
@@ -576,10 +577,11 @@ namespace EvveLor
                                     }
                                 }
 
-                                if (wz == WorkZone.Ldap)
+                                if (wz == WorkZone.Ldap && vdom == records[records.Count - 1])
                                 {
-                                    // Any LDAP ID that is not in the list is dropped, so running
-                                    // workers for it stop at their next DoesLdapStillExist check.
+                                    // Once the last site has been read, any LDAP ID that is not in
+                                    // the list is dropped, so running workers for it stop at their
+                                    // next DoesLdapStillExist check.
                                     foreach(var ldapId in LiveLdapIds.Keys)
                                     {
                                         if (!synchronizedServerIds.Contains(ldapId))
@@ -683,9 +685,10 @@ namespace EvveLor
             // Create handle for CTRL-C to wake up the worker thread.
             handleExit = WindowsApi.CreateEvent(IntPtr.Zero, true, false, null);
             handleExitEvent = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.ManualReset);
-            // The managed handle wraps the native event and owns it (ownsHandle is true). SetEvent
-            // on handleExit therefore signals the same event that WaitAny watches.
-            handleExitEvent.SafeWaitHandle = new Microsoft.Win32.SafeHandles.SafeWaitHandle(handleExit, true);
+            // The managed handle wraps the native event without owning it (ownsHandle is false), so
+            // only CloseHandle in OnStop closes it. SetEvent on handleExit therefore signals the
+            // same event that WaitAny watches.
+            handleExitEvent.SafeWaitHandle = new Microsoft.Win32.SafeHandles.SafeWaitHandle(handleExit, false);
 
             handleRefreshEvent = GetRefreshEvent();
 

@@ -31,9 +31,7 @@ namespace EvveLor
             {
                 return false;
             }
-            // Service also hands this handle to a SafeWaitHandle that owns it and frees it on
-            // Dispose, so it is only let go here, never freed a second time.
-            ev.SafeWaitHandle.SetHandleAsInvalid();
+            ev.Dispose();
             return true;
         }
     }

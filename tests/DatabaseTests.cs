@@ -46,6 +46,7 @@ namespace Tests
         sealed class Das : IDisposable
         {
             readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            readonly List<TcpClient> clients = new List<TcpClient>();
             public readonly List<string> Received = new List<string>();
             public string Reply = "{}";
 
@@ -59,6 +60,7 @@ namespace Tests
                     while (true)
                     {
                         var client = await listener.AcceptTcpClientAsync();
+                        lock (clients) clients.Add(client);
                         _ = Task.Run(() =>
                         {
                             using var reader = new StreamReader(client.GetStream());
@@ -70,6 +72,17 @@ namespace Tests
                         });
                     }
                 });
+            }
+
+            /// <summary>Drops every connection with a reset, as a DAS that went away does.</summary>
+            public void Reset()
+            {
+                lock (clients)
+                    foreach (var client in clients)
+                    {
+                        client.Client.LingerState = new LingerOption(true, 0);
+                        client.Close();
+                    }
             }
 
             public void Dispose() => listener.Stop();
@@ -228,6 +241,13 @@ namespace Tests
             Assert.False(conn.executeCmd(msg, fields, ref output));
             Assert.Equal("no such id", output["error"]);
             Assert.Equal(3, das.Received.Count);
+
+            // A command on a connection the DAS has dropped is sent again on a new one.
+            das.Reset();
+            System.Threading.Thread.Sleep(200);
+            das.Reply = "{\"id\": 5}";
+            Assert.True(conn.executeCmd(msg, fields, ref output));
+            Assert.Equal(4, das.Received.Count);
         }
     }
 }

@@ -91,8 +91,9 @@ namespace EvveLor
             catch (Exception ex)
             {
                 // Connection failures are written only to the console and reported as false;
-                // executeCmd logs and retries them.
+                // executeCmd logs and retries them with a new socket, so this one is closed.
                 Console.WriteLine("Exception : {0}", ex.ToString());
+                DASSocket.Close();
             }
             return connected;
         }
@@ -316,10 +317,13 @@ namespace EvveLor
 
                             log?.Error($"{e.GetType().Name} Error sending to DAS Socket, error: {e}, connection will be closed and reopened. The command will be retried", LogSink.File | LogSink.Console);
 
-                            // Socket failures leave the retry loop at once instead of retrying;
-                            // any other exception is rethrown.
+                            // Socket failures go on to the next attempt, which reconnects, since
+                            // nothing was sent; any other exception is rethrown.
                             if (e is SocketException || e is ObjectDisposedException)
-                                break;
+                            {
+                                retryCount++;
+                                continue;
+                            }
                             throw;
                         }
 
@@ -385,7 +389,7 @@ namespace EvveLor
                                 // Trims the terminating newline along with the unused tail of the
                                 // buffer.
                                 Array.Resize(ref read_buff, bytesAccumulated - 1);
-                                string recv = Encoding.Default.GetString(read_buff);
+                                string recv = Encoding.UTF8.GetString(read_buff);
                                 if (string.IsNullOrEmpty(recv) == false)
                                 { 
                                     // The service replies "{}" when the id is not found; this

@@ -930,7 +930,7 @@ namespace EvveLor
                 updateUsersCmd.Prepare();
                 // The procedure returns two result sets. The first holds integer ids of duplicate
                 // users, and the second the client uid changes from old to new user ids.
-                var protoOutputStream = updateUsersCmd.ExecuteReader();
+                using var protoOutputStream = updateUsersCmd.ExecuteReader();
 
                 while (protoOutputStream.Read())
                 {
@@ -1082,8 +1082,9 @@ namespace EvveLor
                 var logSourceParam = new SqlParameter("@source", SqlDbType.Int) { Value = source };
                 var logLevelParam = new SqlParameter("@level", SqlDbType.Int) { Value = level };
                 // The parameter size equals the message length, so the full message is sent
-                // without truncation.
-                var logMessageParam = new SqlParameter("@message", SqlDbType.NVarChar, message.Length) { Value = message };
+                // without truncation; an empty message still gets a size of 1, as Prepare
+                // refuses a size of 0.
+                var logMessageParam = new SqlParameter("@message", SqlDbType.NVarChar, Math.Max(message.Length, 1)) { Value = message };
                 insertLogCommand.Parameters.Add(logSourceParam);
                 insertLogCommand.Parameters.Add(logLevelParam);
                 insertLogCommand.Parameters.Add(logMessageParam);

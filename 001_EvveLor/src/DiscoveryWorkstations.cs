@@ -87,9 +87,9 @@ namespace EvveLor
                     return;
                 }
 
-                // Walks dwTotalEntries rather than dwEntriesRead; with MAX_PREFERRED_LENGTH the
-                // buffer is sized for every entry, so the two are expected to match.
-                for (int i = 0; i < dwTotalEntries; i++)
+                // Walks only the dwEntriesRead entries the buffer holds; dwTotalEntries can be
+                // larger when the browse list is large or changing.
+                for (int i = 0; i < dwEntriesRead; i++)
                 {
                     Workstation wkst = new Workstation();
                     // Entries sit back to back in one buffer; entry i starts at pBuf + i *
@@ -293,7 +293,7 @@ namespace EvveLor
                     return;
                 }
 
-                for (int i = 0; i < dwTotalEntries; i++)
+                for (int i = 0; i < dwEntriesRead; i++)
                 {
                     bool bDomainExist = false;
 

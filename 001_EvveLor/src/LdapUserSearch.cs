@@ -123,6 +123,13 @@ namespace EvveLor
                         // resets it to false in the catch blocks.
                         success = true;
                     }
+                    else
+                    {
+                        // A search root that cannot be read fails the call rather than looking like
+                        // an empty user list.
+                        Error = "The search root " + baseDn + " was not found.";
+                        return false;
+                    }
 
                     // The matching-rule OID is a bitwise AND test, so this excludes any account
                     // whose userAccountControl has bit 2 set; only enabled person objects with a

@@ -31,10 +31,9 @@ namespace EvveLor
         private String logsdir = System.AppDomain.CurrentDomain.BaseDirectory + "\\logs\\";
         public LogFileServer()
         {
-            // The file name carries the start time and process id, so each run writes its own
-            // file. The "hh" pattern is a 12-hour clock, so morning and evening runs are not told
-            // apart by the name alone.
-            currentFile = System.IO.Path.GetFileNameWithoutExtension(System.AppDomain.CurrentDomain.FriendlyName) + "-" + System.DateTime.Now.ToString("[yyyy-MM-dd hh-mm-ss]") + "-" + System.Diagnostics.Process.GetCurrentProcess().Id.ToString() + ".log";
+            // The file name carries the start time, on a 24-hour clock so names sort by time, and
+            // the process id, so each run writes its own file.
+            currentFile = System.IO.Path.GetFileNameWithoutExtension(System.AppDomain.CurrentDomain.FriendlyName) + "-" + System.DateTime.Now.ToString("[yyyy-MM-dd HH-mm-ss]") + "-" + System.Diagnostics.Process.GetCurrentProcess().Id.ToString() + ".log";
             System.IO.Directory.CreateDirectory(logsdir);
 
             handleNotify = new EventWaitHandle(false, EventResetMode.ManualReset);
@@ -59,9 +58,10 @@ namespace EvveLor
         {
             // Drains the whole queue, then sleeps until AddLog signals. The event is manual-reset
             // and is reset only after the wait, so an entry queued between draining and resetting
-            // waits until the next AddLog call.
+            // waits until the next AddLog call, or until Stop, after which the queue is drained
+            // once more before the thread ends.
             WaitHandle[] waitHandles = { handleNotify };
-            while (!bStop)
+            while (true)
             {
                 if (!ldapsInTest.IsEmpty)
                 {
@@ -78,6 +78,8 @@ namespace EvveLor
                         logwriter.Flush();
                     }
                 }
+                if (bStop)
+                    break;
                 WaitHandle.WaitAll(waitHandles);
                 handleNotify.Reset();
                 continue;
@@ -91,7 +93,7 @@ namespace EvveLor
             {
                 // The key changes every hour, so old files are pruned at most hourly, and
                 // otherwise at least every 12 hours through the wait timeout.
-                var today = System.DateTime.Now.ToString("[yyyy-MM-dd hh]");
+                var today = System.DateTime.Now.ToString("[yyyy-MM-dd HH]");
                 if (today != currentDate)
                 {
                     currentDate = today;

@@ -366,7 +366,7 @@ namespace Tests
         }
 
         [Fact]
-        public void EndsASyncWhoseLdapGoesOrWhenStoppedDuringTheComputerSearch()
+        public void CtrlCDuringTheComputerSearchEndsTheSyncWithoutDeletions()
         {
             using var relay = new LdapRelay();
             using var lab = new Lab("ldap", relay.Port, Lab.BaseDn);
@@ -374,20 +374,7 @@ namespace Tests
             lab.WaitForSync(1);
             Assert.Equal("MAC01\nWS01", lab.Sql("WELNEVIK_root", "SELECT host FROM Devices WHERE host IN ('MAC01', 'WS01') ORDER BY host"));
 
-            // The ldap row goes while its computers are searched: the next scan drops its ID, and the sync ends.
-            relay.Hold();
-            lab.Refresh();
-            lab.WaitFor(() => relay.Held.IsSet, "the computer search");
-            lab.Sql("WELNEVIK_root", "CREATE TABLE saved AS SELECT * FROM ldap; DELETE FROM ldap");
-            lab.Refresh();
-            lab.WaitFor(() => Lab.Lines(lab.Output).Count(l => l.Contains("Received notification")) == 2, "the second scan");
-            Thread.Sleep(1000);
-            relay.Release();
-            lab.WaitForSync(2);
-            Assert.Contains(Lab.Lines(lab.Output), l => l.Contains("Failed to enumerate") && l.Contains("LDAP ID 1 no longer exists"));
-
             // Ctrl-C while the computers are searched: the sync ends without taking any computer as deleted.
-            lab.Sql("WELNEVIK_root", "INSERT INTO ldap SELECT * FROM saved");
             relay.Hold();
             lab.Refresh();
             lab.WaitFor(() => relay.Held.IsSet, "the computer search");

@@ -3,7 +3,7 @@
 # console (-d) from its build folder; arguments are passed on (e.g. -v). Debian 12, as root.
 set -e
 cd "$(dirname "$0")/.."
-[ -f 001_EvveLor/bin/Debug/net10.0/EvveLor.dll ] || dotnet build Program.sln
+[ -f EvveLor/bin/Debug/net10.0/EvveLor.dll ] || dotnet build Program.sln
 scripts/services.sh
-cd 001_EvveLor/bin/Debug/net10.0
+cd EvveLor/bin/Debug/net10.0
 exec dotnet EvveLor.dll -d "$@"

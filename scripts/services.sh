@@ -165,7 +165,7 @@ echo "DAS stand-in: 127.0.0.1:$DAS_PORT (log $RUN/das.log)"
 # takes $DAS_PORT, the ldap row 127.0.0.1, $BASE_DN, $ADMIN_USER / $ADMIN_PASS and cert_file $TLS/ca.pem.
 # Made only when missing, beside EvveLor.dll: FCEMS/WELNEVIK.db (site "root") and FCEMS/WELNEVIK_root.db
 # (one ldap row, over ldaps); remove them to make them anew.
-EVVELOR_BIN=001_EvveLor/bin/Debug/net10.0
+EVVELOR_BIN=EvveLor/bin/Debug/net10.0
 DB=$EVVELOR_BIN/FCEMS
 mkdir -p "$DB"
 if [ ! -f "$DB/WELNEVIK.db" ]; then

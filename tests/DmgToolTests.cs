@@ -15,7 +15,7 @@ namespace Tests
     /// <summary>DMGTool's four commands, run as users run them: DMGTool.exe under mono with MONO_IOMAP=all.</summary>
     public class DmgToolTests
     {
-        static readonly string Exe = Path.Combine(Tools.Root, "003_DMGTool", "bin", "Debug", "net48", "DMGTool.exe");
+        static readonly string Exe = Path.Combine(Tools.Root, "DMGTool", "bin", "Debug", "net48", "DMGTool.exe");
 
         static (int ExitCode, string Output) Run(string dir, params string[] args) => Tools.RunMono(Exe, dir, args);
 

@@ -34,7 +34,7 @@ namespace Tests
 
         public Lab(string protocol, int port, string baseDn, string password = null)
         {
-            string bin = Path.Combine(Tools.Root, "001_EvveLor", "bin", "Debug", "net10.0");
+            string bin = Path.Combine(Tools.Root, "EvveLor", "bin", "Debug", "net10.0");
             foreach (string file in Directory.GetFiles(bin, "*", System.IO.SearchOption.AllDirectories).Where(f => !f.Contains("/FCEMS/") && !f.Contains("/logs/")))
             {
                 string target = Path.Combine(Dir, Path.GetRelativePath(bin, file));

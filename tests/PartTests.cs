@@ -8,7 +8,7 @@ namespace Tests
 {
     public class PartTests
     {
-        static readonly string Exe = Path.Combine(Tools.Root, "004_part", "bin", "Debug", "net48", "part.exe");
+        static readonly string Exe = Path.Combine(Tools.Root, "part", "bin", "Debug", "net48", "part.exe");
 
         [Fact]
         public void ZipsFolderReplacesTargetLogsFailuresAndReturnsExitCodes()

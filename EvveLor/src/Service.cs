@@ -185,7 +185,7 @@ namespace EvveLor
 
         public enum WorkZone { Ldap };
 
-        // Context model thead worker callback
+        // Context handed to the enumerator worker callback
         public class LdapWorkerThreadContext
         {
             public string Vdom { get; }
@@ -329,11 +329,11 @@ namespace EvveLor
 
                     t = DateTime.Now;
                     // First level LDAP items.
-                    Dictionary<string, AdItem> newAdItems;
                     Dictionary<string, AdItem> existingAdItems;
+                    Dictionary<string, AdItem> newAdItems;
                     Dictionary<string, AdItem> outOfDateAdItems;
                     Dictionary<string, AdItem> deletedAdItems;
-                    syncer.GetContainerUpdates(out newAdItems, out existingAdItems, out outOfDateAdItems, out deletedAdItems);
+                    syncer.GetContainerUpdates(out existingAdItems, out newAdItems, out outOfDateAdItems, out deletedAdItems);
                     db.UpdateLdapSyncProgress(ldapSyncSettings.LdapId, 5);
 
                     logger.Debug(String.Format("Successfully obtained ad items from LDAP. Time taken: {0} / {1}", DateTime.Now.Subtract(t), DateTime.Now.Subtract(startTimestamp)), LogSink.File | LogSink.Console);
@@ -354,15 +354,15 @@ namespace EvveLor
                     // The three calls share one membership map: each takes the map returned by the
                     // call before and extends it. Relationships are built for containers first,
                     // then for groups against containers, then for groups within groups.
-                    newGroupMemberships = LdapContainer.BuildRelationships<AdItem, AdItem>(newAdItems, newAdItems, newGroupMemberships, logger);
-                    newGroupMemberships = LdapContainer.BuildRelationships<Group, AdItem>(existingGroups, newAdItems, newGroupMemberships, logger);
+                    newGroupMemberships = LdapContainer.BuildRelationships<AdItem, AdItem>(existingAdItems, existingAdItems, newGroupMemberships, logger);
+                    newGroupMemberships = LdapContainer.BuildRelationships<Group, AdItem>(existingGroups, existingAdItems, newGroupMemberships, logger);
                     newGroupMemberships = Group.BuildMemberships(existingGroups, existingGroups, newGroupMemberships, logger);
                     db.UpdateLdapSyncProgress(ldapSyncSettings.LdapId, 15);
 
                     logger.Debug(String.Format("Successfully generated relationships. Time taken: {0} / {1}", DateTime.Now.Subtract(t), DateTime.Now.Subtract(startTimestamp)), LogSink.File | LogSink.Console);
 
                     logger.Debug(String.Format("Groups: total: {0}, add: {1}, update: {2}, delete: {3}", existingGroups.Count, newGroups.Count, outOfDateGroups.Count, deletedGroups.Count), LogSink.File | LogSink.Console);
-                    logger.Debug(String.Format("AdItems: total: {0}, add: {1}, update: {2}, delete: {3}", newAdItems.Count, existingAdItems.Count, outOfDateAdItems.Count, deletedAdItems.Count), LogSink.File | LogSink.Console);
+                    logger.Debug(String.Format("AdItems: total: {0}, add: {1}, update: {2}, delete: {3}", existingAdItems.Count, newAdItems.Count, outOfDateAdItems.Count, deletedAdItems.Count), LogSink.File | LogSink.Console);
 
                     t = DateTime.Now;
                     Dictionary<string, User> existingUsers;
@@ -377,7 +377,7 @@ namespace EvveLor
                     t = DateTime.Now;
                     // Passing null starts a new map for users. Group memberships are then added to
                     // that same map.
-                    Dictionary<string, HashSet<string>> userToDomainMembership = LdapContainer.BuildRelationships<User, AdItem>(existingUsers, newAdItems, null, logger);
+                    Dictionary<string, HashSet<string>> userToDomainMembership = LdapContainer.BuildRelationships<User, AdItem>(existingUsers, existingAdItems, null, logger);
                     userToDomainMembership = Group.BuildMemberships(existingGroups, existingUsers, userToDomainMembership, logger);
                     db.UpdateLdapSyncProgress(ldapSyncSettings.LdapId, 25);
 
@@ -392,14 +392,14 @@ namespace EvveLor
                     Dictionary<string, Computer> deletedComputers;
                     // Computers are worked out against the container items found above, so this
                     // must run after GetContainerUpdates.
-                    syncer.GetComputerUpdates(newAdItems, existingAdItems, out existingComputers, out newComputers, out outOfDateComputers, out deletedComputers);
+                    syncer.GetComputerUpdates(existingAdItems, newAdItems, out existingComputers, out newComputers, out outOfDateComputers, out deletedComputers);
                     db.UpdateLdapSyncProgress(ldapSyncSettings.LdapId, 35);
 
                     logger.Debug(String.Format("Successfully obtained computers from LDAP. Time taken: {0} / {1}", DateTime.Now.Subtract(t), DateTime.Now.Subtract(startTimestamp)), LogSink.File | LogSink.Console);
 
                     Dictionary<string, HashSet<string>> computerMemberships = new Dictionary<string, HashSet<string>>();
                     t = DateTime.Now;
-                    computerMemberships = LdapContainer.BuildRelationships<Computer, AdItem>(existingComputers, newAdItems, computerMemberships, logger);
+                    computerMemberships = LdapContainer.BuildRelationships<Computer, AdItem>(existingComputers, existingAdItems, computerMemberships, logger);
                     db.UpdateLdapSyncProgress(ldapSyncSettings.LdapId, 45);
 
                     logger.Debug(String.Format("Successfully generated computer relationships. Time taken: {0} / {1}", DateTime.Now.Subtract(t), DateTime.Now.Subtract(startTimestamp)), LogSink.File | LogSink.Console);
@@ -420,7 +420,7 @@ namespace EvveLor
 
                         db.UpdateDomain(
                             server.DomainId,
-                            existingAdItems.Values,
+                            newAdItems.Values,
                             outOfDateAdItems.Values,
                             deletedAdItems.Values,
                             newGroups.Values,
@@ -446,11 +446,11 @@ namespace EvveLor
                         // The in-memory structure is updated only after the database writes have
                         // succeeded. If they throw, the cached server is discarded in the catch
                         // block instead.
-                        server.ApplyUpdates(newAdItems, existingGroups, existingComputers, existingUsers);
+                        server.ApplyUpdates(existingAdItems, existingGroups, existingComputers, existingUsers);
                         logger.Debug(String.Format("Successfully updated in-memory structure. Time taken: {0} / {1}", DateTime.Now.Subtract(t), DateTime.Now.Subtract(startTimestamp)), LogSink.File | LogSink.Console);
 
                         t = DateTime.Now;
-                        db.RepropagateDomainAndFctPolicies(server.DomainId, existingAdItems.Values, outOfDateAdItems.Values, logger);
+                        db.RepropagateDomainAndFctPolicies(server.DomainId, newAdItems.Values, outOfDateAdItems.Values, logger);
                     }
                     finally
                     {

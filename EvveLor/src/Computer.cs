@@ -87,7 +87,7 @@ namespace EvveLor
             bool dnsEqual          = Dn.Equals(other.Dn);
             bool dnsHostNameEqual  = DnsHostName == other.DnsHostName;
             bool osEqual           = Os == other.Os;
-            bool OsServicePackEqual= OsServicePack == other.OsServicePack;
+            bool osServicePackEqual= OsServicePack == other.OsServicePack;
             bool countryEqual      = Country == other.Country;
             bool cityEqual         = City == other.City;
             bool officeEqual       = Office == other.Office;
@@ -96,7 +96,7 @@ namespace EvveLor
             bool ipv6Equal         = NetworkAddressIPv6 == other.NetworkAddressIPv6;
 
             bool result = guidsEqual && parentGuidsEqual && namesEqual && samNamesEqual && dnsEqual && dnsHostNameEqual && osEqual &&
-                         OsServicePackEqual && ipv4Equal && ipv6Equal && countryEqual && cityEqual && officeEqual && ownerEqual;
+                         osServicePackEqual && ipv4Equal && ipv6Equal && countryEqual && cityEqual && officeEqual && ownerEqual;
             return result;
         }
 
@@ -179,11 +179,11 @@ namespace EvveLor
             if (entry.Attributes.Contains("dNSHostName"))
             {
                 DirectoryAttribute attr = entry.Attributes["dNSHostName"];
-                object[] vs = new object[attr.Count];
-                attr.CopyTo(vs, 0);
+                object[] values = new object[attr.Count];
+                attr.CopyTo(values, 0);
                 // dNSHostName is read as raw bytes and decoded as ASCII; only the first value is
-                // used, and an attribute with no values would throw on vs[0].
-                dnsHostName = Encoding.ASCII.GetString((byte[]) vs[0]);
+                // used, and an attribute with no values would throw on values[0].
+                dnsHostName = Encoding.ASCII.GetString((byte[]) values[0]);
             }
             string country = GetOptionalAttributeOrDefault<string>(entry, "c", "");
             string city = GetOptionalAttributeOrDefault<string>(entry, "l", "");
@@ -216,8 +216,8 @@ namespace EvveLor
                 // 10.15".
                 if (entry.Attributes.Contains("operatingSystemVersion"))
                 {
-                    string test = (string)entry.Attributes["operatingSystemVersion"].GetValues(typeof(string))[0];
-                    os += " " + test;
+                    string osVersion = (string)entry.Attributes["operatingSystemVersion"].GetValues(typeof(string))[0];
+                    os += " " + osVersion;
                 }
             }
             string osServicePack = GetOptionalAttributeOrDefault<string>(entry, "operatingSystemServicePack", "");
@@ -251,10 +251,10 @@ namespace EvveLor
                     {
                         // The zone suffix is cut off only to test the address; the stored value
                         // keeps it, e.g. "fe80::1%6" is kept whole as the IPv6 address.
-                        string goofyIp = attrValue.Substring(0, attrValue.IndexOf('%'));
-                        if (IPAddress.TryParse(goofyIp, out IPAddress parsedGoofy))
+                        string addressWithoutZone = attrValue.Substring(0, attrValue.IndexOf('%'));
+                        if (IPAddress.TryParse(addressWithoutZone, out IPAddress parsedWithoutZone))
                         {
-                            switch (parsedGoofy.AddressFamily)
+                            switch (parsedWithoutZone.AddressFamily)
                             {
                                 case AddressFamily.InterNetwork:
                                     ip4Address = attrValue;

@@ -244,14 +244,14 @@ namespace EvveLor
             }
 
             // idListArray should now be populated with 1 or multiple Hash List(s)
-            // We create a hashset of strings to contain the actual test to insert into idlist in the JSON packet
+            // We create a hashset of strings to contain the actual text to insert into idlist in the JSON packet
 
             var messageList = new HashSet<string>();
             for (var i = 0; i < arraySize; ++i)
             {
-                var test = createMultipleMessage(idListArray[i]);
+                var batchMessage = createMultipleMessage(idListArray[i]);
                 // The result is a HashSet, so batches come back in no guaranteed order.
-                messageList.Add(test);
+                messageList.Add(batchMessage);
             }
             return messageList;
         }
@@ -286,7 +286,7 @@ namespace EvveLor
         public bool executeCmd(DASMessage message, Dictionary<string, object> input, ref Dictionary<string, object> output)
         {
             bool invalidOp = true;
-            bool RetVal = false;
+            bool retVal = false;
 
             int retryCount = 0;
             while (retryCount < MAX_RETRIES && invalidOp)
@@ -384,7 +384,7 @@ namespace EvveLor
                         {
                             if (bytesAccumulated > 0)
                             {
-                                RetVal = true;
+                                retVal = true;
                                 invalidOp = false; // valid operation ..
                                 // Trims the terminating newline along with the unused tail of the
                                 // buffer.
@@ -401,31 +401,31 @@ namespace EvveLor
                                             output = JsonConvert.DeserializeObject<Dictionary<string, object>>(recv);
                                             if (output.ContainsKey("error"))
                                             {
-                                                RetVal = false;
+                                                retVal = false;
                                                 if (log != null) log.Error($"Reply from DAS contains error, error: {output["error"]}, original message: {cmd}", LogSink.File | LogSink.Console);
                                             }
                                         }
                                         catch (Exception e)
                                         {
-                                            RetVal = false;
+                                            retVal = false;
                                             if (log != null) log.Error($"Reply from DAS is not in JSON format, error: {e}, DAS sent: {recv}, original message: {cmd}", LogSink.File | LogSink.Console);
                                         }
                                     }
                                     else
                                     {
-                                        RetVal = false;
+                                        retVal = false;
                                         if (log != null) log.Debug($"DAS could not find id/uid in table, original message: {cmd}", LogSink.File | LogSink.Console);
                                     }
                                 }
                                 else
                                 {
-                                    RetVal = false;
+                                    retVal = false;
                                     if (log != null) log.Error($"Empty response recieved from DAS for command {cmd}", LogSink.File | LogSink.Console);
                                 }
                             }
                             else
                             {
-                                RetVal = false;
+                                retVal = false;
                                 if (log != null) log.Error($"No response recieved from DAS for command {cmd}", LogSink.File | LogSink.Console);
                             }
                         }
@@ -433,7 +433,7 @@ namespace EvveLor
                 }
                 retryCount++;
             }
-            return RetVal;
+            return retVal;
         }
 
     }

@@ -205,7 +205,7 @@ namespace EvveLor
                     , show_progress = 0
                 WHERE id={ldapId}";
             // Truncates the message to at most 256 characters. error must not be null, or
-            // Substring's caller access throws.
+            // reading its Length throws.
             error = error.Substring(0, Math.Min(error.Length, 256));
             using (var cmd = new SqlCommand(sql, Connection, Transaction))
             {
@@ -290,7 +290,7 @@ namespace EvveLor
         /// Reads database records.
         /// </summary>
         /// <param name="tableExpression">Table expression, whatever you would put after a `FROM` statement.</param>
-        /// <param name="condition">Where condition, whatever you would put after a `WHERE` statement.</param>
+        /// <param name="condition">Where condition including its own `WHERE` keyword, or empty.</param>
         /// <param name="columns">Columns to return, rest after a `SELECT` statement: `Column1, Column2 AS newName`</param>
         /// <returns>List containing dictionaries with keys matching the columns</returns>
         public List<Dictionary<string, string>> ReadRecords(string tableExpression, string condition, params string[] columns)
@@ -476,7 +476,7 @@ namespace EvveLor
 
 
         /// <summary>
-        /// Tries to get a domain id given the ldap ad and the name we're looking for
+        /// Tries to get a domain id given the ldap id and the name we're looking for
         /// </summary>
         /// <param name="ldapId">The id of the relevant ldap</param>
         /// <param name="name">The domain name</param>
@@ -896,25 +896,25 @@ namespace EvveLor
                 flag = 1
             };
 
-            var deleteId = new HashSet<string>();
-            var deregisterArgument = new Dictionary<string, object>();
+            var deleteUserIdList = new HashSet<string>();
+            var deleteUserArgument = new Dictionary<string, object>();
             foreach (DataRow row in deletedMultiUsersTable.Rows)
             {
-                deleteId.Add(row["user_id"].ToString());
+                deleteUserIdList.Add(row["user_id"].ToString());
             }
-            if (deleteId.Any())
+            if (deleteUserIdList.Any())
             {
-                var batchedIdList = conn.createMultipleMessageInBatches(deleteId);
+                var batchedIdList = conn.createMultipleMessageInBatches(deleteUserIdList);
                 foreach (string batchedId in batchedIdList)
                 {
                     msg.id = batchedId;
-                    conn.executeCmd(msg, deregisterArgument, ref commandDictionary);
+                    conn.executeCmd(msg, deleteUserArgument, ref commandDictionary);
                 }
-                deleteId.Clear();
+                deleteUserIdList.Clear();
             }
 
             // update users
-            var duplicateFcUidList = new List<int>();
+            var duplicateUserIds = new List<int>();
             DataTable fctUidUpdatedTable = new DataTable();
             // corresponding command for user updates
             using (var updateUsersCmd = new SqlCommand(null, Connection, Transaction))
@@ -930,21 +930,21 @@ namespace EvveLor
                 updateUsersCmd.Prepare();
                 // The procedure returns two result sets. The first holds integer ids of duplicate
                 // users, and the second the client uid changes from old to new user ids.
-                using var protoOutputStream = updateUsersCmd.ExecuteReader();
+                using var records = updateUsersCmd.ExecuteReader();
 
-                while (protoOutputStream.Read())
+                while (records.Read())
                 {
-                    duplicateFcUidList.Add(protoOutputStream.GetInt32(0));
+                    duplicateUserIds.Add(records.GetInt32(0));
                 }
                 // Moves to the second result set before loading it. Load consumes the reader, and
                 // Close then frees the connection for the next command.
-                protoOutputStream.NextResult();
-                fctUidUpdatedTable.Load(protoOutputStream);
-                protoOutputStream.Close();
+                records.NextResult();
+                fctUidUpdatedTable.Load(records);
+                records.Close();
             }
 
             var userCommandDictionary = new Dictionary<string, object>();
-            var eipMessage = new DASMessage()
+            var userMessage = new DASMessage()
             {
                 model = "FCT_USERS",
                 vdom = Vdom,
@@ -966,16 +966,16 @@ namespace EvveLor
                 // uid::0::old and sets machine_user_id. The second targets the auth-user key
                 // uid::old::0 and sets auth_user_id. For example, uid "a", old 5, new 9 sends
                 // "a::0::5" with machine_user_id 9, then "a::5::0" with auth_user_id 9.
-                eipMessage.id = string.Format("{0}::{1}::{2}", fctUid, authUserId, machineUserId);
+                userMessage.id = string.Format("{0}::{1}::{2}", fctUid, authUserId, machineUserId);
                 rowArguments["machine_user_id"] = newUserId;
-                conn.executeCmd(eipMessage, rowArguments, ref userCommandDictionary);
+                conn.executeCmd(userMessage, rowArguments, ref userCommandDictionary);
                 authUserId = oldUserId;
                 machineUserId = 0;
-                eipMessage.id = string.Format("{0}::{1}::{2}", fctUid, authUserId, machineUserId);
+                userMessage.id = string.Format("{0}::{1}::{2}", fctUid, authUserId, machineUserId);
                 // The machine field is removed so the second message carries only auth_user_id.
                 rowArguments.Remove("machine_user_id");
                 rowArguments["auth_user_id"] = newUserId;
-                conn.executeCmd(eipMessage, rowArguments, ref userCommandDictionary);
+                conn.executeCmd(userMessage, rowArguments, ref userCommandDictionary);
             }
 
             // spDeleteDuplicateDomainUsers
@@ -984,7 +984,7 @@ namespace EvveLor
                 // The duplicate ids are deleted only after the uid remap messages above have been
                 // sent for the moved users.
                 DataTable dbTableTypeIntArray = GetDataTableForTableType("dbo.generic_id_type");
-                foreach (int duplicateValue in duplicateFcUidList)
+                foreach (int duplicateValue in duplicateUserIds)
                 {
                     DataRow row = dbTableTypeIntArray.NewRow();
                     row["id"] = duplicateValue;
@@ -1180,10 +1180,10 @@ namespace EvveLor
             // Passing an existing table appends to it. Passing null starts a new guid-only table.
             table = table ?? GetDataTableForTableType("generic_guid_type");
 
-            foreach (var container in ldapObjects)
+            foreach (var ldapObject in ldapObjects)
             {
                 DataRow row = table.NewRow();
-                row["guid"] = container.Guid;
+                row["guid"] = ldapObject.Guid;
                 table.Rows.Add(row);
             }
 

@@ -58,7 +58,7 @@ namespace EvveLor
         #region Api
         // Netapi32.dll 
         [DllImport("Netapi32", CharSet = CharSet.Auto, SetLastError = true)]
-        public static extern int NetServerEnum(string ServerNane, int dwLevel, ref IntPtr pBuf, int dwPrefMaxLen, out int dwEntriesRead, out int dwTotalEntries, uint dwServerType, string domain, out int dwResumeHandle);
+        public static extern int NetServerEnum(string ServerName, int dwLevel, ref IntPtr pBuf, int dwPrefMaxLen, out int dwEntriesRead, out int dwTotalEntries, uint dwServerType, string domain, out int dwResumeHandle);
 
         [DllImport("Netapi32", SetLastError = true)]
         public static extern int NetApiBufferFree(IntPtr pBuf);
@@ -83,7 +83,7 @@ namespace EvveLor
 
                 if (nStatus != 0)
                 {
-                    database.Log((LogSource)2, (LogLevel)3, string.Format("Unable to enumerate local subnet. Got NetServerEnum error {0}:{1}", (int)nStatus,new Win32Exception(nStatus).Message));
+                    database.Log(LogSource.AdDaemon, LogLevel.Error, string.Format("Unable to enumerate local subnet. Got NetServerEnum error {0}:{1}", nStatus,new Win32Exception(nStatus).Message));
                     return;
                 }
 
@@ -149,7 +149,7 @@ namespace EvveLor
                    }
                    catch (Exception ex)
                     {
-                        database.Log((LogSource)2, (LogLevel)3, string.Format("Dns.GetHostAddresses exception message: {0}, host:{1}", ex.Message, wkst.Name));
+                        database.Log(LogSource.AdDaemon, LogLevel.Error, string.Format("Dns.GetHostAddresses exception message: {0}, host:{1}", ex.Message, wkst.Name));
                     }
                      
 
@@ -288,8 +288,8 @@ namespace EvveLor
                 int nStatus = NetServerEnum(null, 101, ref pBuf, MAX_PREFERRED_LENGTH, out dwEntriesRead, out dwTotalEntries, SV_TYPE_DOMAIN_ENUM, null, out dwResumeHandle);
                 if (nStatus != 0)
                 {
-                    Console.WriteLine("Unable to enumerate local subnet. Got NetServerEnum error {0}:{1}", (int)nStatus, new Win32Exception(nStatus).Message);
-                    database.Log((LogSource)2, (LogLevel)3, string.Format("Unable to enumerate local subnet. Got NetServerEnum error {0}:{1}", (int)nStatus, new Win32Exception(nStatus).Message));
+                    Console.WriteLine("Unable to enumerate local subnet. Got NetServerEnum error {0}:{1}", nStatus, new Win32Exception(nStatus).Message);
+                    database.Log(LogSource.AdDaemon, LogLevel.Error, string.Format("Unable to enumerate local subnet. Got NetServerEnum error {0}:{1}", nStatus, new Win32Exception(nStatus).Message));
                     return;
                 }
 
@@ -324,7 +324,7 @@ namespace EvveLor
             {
                 // Any failure ends discovery for all remaining domains; computers already added to
                 // computerList stay there.
-                database.Log((LogSource)2, (LogLevel)3, string.Format("NetworkComputersDiscovery exception message: {0}", ex.Message));
+                database.Log(LogSource.AdDaemon, LogLevel.Error, string.Format("NetworkComputersDiscovery exception message: {0}", ex.Message));
                 return;
             }
             finally

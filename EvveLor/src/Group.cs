@@ -201,7 +201,7 @@ namespace EvveLor
             // as the byte count. For this reason, all SIDs should allocate the maximum size for the SubAuthority array
             // (SID_MAX_SUB_AUTHORITIES).
             // => The maximum subauthorities is 15, which means the maximum length for a SID is:
-            //      56 bytes = 8 bytes for the base of a SID
+            //      68 bytes = 8 bytes for the base of a SID
             //               + (15 subauths * 4)
             if (binaryLength < 28)
             {
@@ -220,7 +220,7 @@ namespace EvveLor
             // 2. S: R Last Sub == DC/DCO/CD/RD/ROD/CDO
             
             //RID check
-            //first 3 bytes are the revision byte plus 16 bits of authority (which should be either 0 or 5)
+            //first 8 bytes are the revision byte, the subauthority count and 48 bits of authority (which should be either 0 or 5)
             int firstSub = BitConverter.ToInt32(bytes, 8);
             if (firstSub == 21)
             {

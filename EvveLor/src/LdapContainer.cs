@@ -72,7 +72,7 @@ namespace EvveLor
 
 
         /// <summary>
-        /// Loops through ldapObjects and builds a Dictionary of Dictionaries describing the relationships found
+        /// Loops through ldapObjects and builds a Dictionary of HashSets describing the relationships found
         /// between objects and containers (as their parents).
         /// </summary>
         /// <param name="ldapObjects"></param>

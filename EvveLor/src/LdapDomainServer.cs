@@ -64,7 +64,7 @@ namespace EvveLor
             = 389;
 
         /// <summary>
-        /// Authencticating credential used when establishing an LDAP connection.
+        /// Authenticating credential used when establishing an LDAP connection.
         /// </summary>
         public NetworkCredential Credential { get; private set; }
             = null;
@@ -319,11 +319,11 @@ namespace EvveLor
             {
                 try
                 {
-                    var aditem = AdItem.FromRecord(rec, Logger);
+                    var adItem = AdItem.FromRecord(rec, Logger);
                     // A record that fails to parse, or whose GUID is already present, is logged
                     // and skipped so one bad row does not stop the load.
-                    AdItems.Add(aditem.Guid, aditem);
-                    Logger.Debug($"Loaded container {aditem}", LogSink.File | LogSink.Console);
+                    AdItems.Add(adItem.Guid, adItem);
+                    Logger.Debug($"Loaded container {adItem}", LogSink.File | LogSink.Console);
                 }
                 catch (Exception e)
                 {

@@ -223,10 +223,10 @@ namespace EvveLor
                 {
                     foreach (SearchResultEntry entry in response.Entries)
                     {
-                        AdItem AdItem = null;
+                        AdItem adItem = null;
                         try
                         {
-                            AdItem = AdItem.FromSearchResultEntry(entry, DomainServer.BaseDn);
+                            adItem = AdItem.FromSearchResultEntry(entry, DomainServer.BaseDn);
                         }
                         catch (ArgumentException e)
                         {
@@ -239,33 +239,33 @@ namespace EvveLor
                             continue;
                         }
 
-                        var extraExcludedContainer = excludedContainers.Find((DistinguishedName excludedContainer) => AdItem.Dn.IsDescendantOf(excludedContainer));
+                        var extraExcludedContainer = excludedContainers.Find((DistinguishedName excludedContainer) => adItem.Dn.IsDescendantOf(excludedContainer));
                         if (extraExcludedContainer != null)
                         {
-                            logger.Debug($"Container {AdItem.Dn} is a descendant of excluded container {extraExcludedContainer}. Skipping this container.");
+                            logger.Debug($"Container {adItem.Dn} is a descendant of excluded container {extraExcludedContainer}. Skipping this container.");
                             continue;
                         }
 
-                        containers.Add(AdItem.Guid, AdItem);
+                        containers.Add(adItem.Guid, adItem);
                         // Looks up the stored set rather than the shrinking deleted copy, so a
                         // container seen twice is still classified as existing and not re-added.
-                        if (DomainServer.AdItems.TryGetValue(AdItem.Guid, out AdItem existingContainer))
+                        if (DomainServer.AdItems.TryGetValue(adItem.Guid, out AdItem existingContainer))
                         {
-                            deleted.Remove(AdItem.Guid);
-                            if (existingContainer.ExactlyEquals(AdItem))
+                            deleted.Remove(adItem.Guid);
+                            if (existingContainer.ExactlyEquals(adItem))
                             {
-                                logger.Debug($"Container has not changed since last sync: {AdItem}");
+                                logger.Debug($"Container has not changed since last sync: {adItem}");
                             }
                             else
                             {
-                                logger.Debug($"Container scheduled to be updated: {AdItem}");
-                                updated.Add(AdItem.Guid, AdItem);
+                                logger.Debug($"Container scheduled to be updated: {adItem}");
+                                updated.Add(adItem.Guid, adItem);
                             }
                         }
-                        else if (!(added.ContainsKey(AdItem.Guid)))
+                        else if (!(added.ContainsKey(adItem.Guid)))
                         {
-                            logger.Debug($"Container scheduled to be added: {AdItem}");
-                            added.Add(AdItem.Guid, AdItem);
+                            logger.Debug($"Container scheduled to be added: {adItem}");
+                            added.Add(adItem.Guid, adItem);
                         }
                     }
                 }
@@ -393,10 +393,8 @@ namespace EvveLor
             ConcurrentQueue<AdItem> adItemsQueue = new ConcurrentQueue<AdItem>(containers.Values);
             ConcurrentQueue<Computer> resultsAggregator = new ConcurrentQueue<Computer>();
 
-            // Stays at one worker when the protocol is STARTTLS; the existing comment gives the
-            // reason.
             int workerThreadCount = 1;
-            // If STARTTLS is used for connecting to server, spanning threads causes a heap corruption. Because of this, only one thread must be used if STARTTLS is used
+            // If STARTTLS is used for connecting to server, spawning threads causes a heap corruption. Because of this, only one thread must be used if STARTTLS is used
             if (DomainServer.Protocol != "STARTTLS")
             {
                 // A missing or zero MaxLdapQueryThreads setting means the default of four threads

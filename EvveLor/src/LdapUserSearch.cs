@@ -40,18 +40,18 @@ namespace EvveLor
                 {
                     SearchResultEntry rootDse = LdapHelpers.GetRootDseAttributes(connection);
 
-                    string dnsRoot;
+                    string ldapNamingContext;
                     if (rootDse.Attributes.Contains("defaultNamingContext"))
                     {
                         // Good - everything is ready to go.
-                        dnsRoot = rootDse.Attributes["defaultNamingContext"][0].ToString();
+                        ldapNamingContext = rootDse.Attributes["defaultNamingContext"][0].ToString();
                     }
                     else if (rootDse.Attributes.Contains("rootDomainNamingContext"))
                     {
                         // In some cases (particularly older DCs that have been upgraded) the
                         // defaultNamingContext is missing but we can use rootDomainNamingContext
-                        dnsRoot = rootDse.Attributes["rootDomainNamingContext"][0].ToString();
-                        Logger.Warning("No default naming context in root DSE attributes for " + server + " - using root domain naming context " + dnsRoot + " instead.", LogSink.All);
+                        ldapNamingContext = rootDse.Attributes["rootDomainNamingContext"][0].ToString();
+                        Logger.Warning("No default naming context in root DSE attributes for " + server + " - using root domain naming context " + ldapNamingContext + " instead.", LogSink.All);
                     }
                     else
                     {
@@ -73,7 +73,7 @@ namespace EvveLor
                         // Guessed from the domain naming context, so the partitions search below
                         // may find nothing; NetbiosName then stays empty rather than failing the
                         // call.
-                        configurationNc = @"CN=Configuration," + dnsRoot;
+                        configurationNc = @"CN=Configuration," + ldapNamingContext;
                         Logger.Warning("No configuration naming context found for " + server + ". Trying " + configurationNc +".", LogSink.All);
                         Logger.Debug("Root DSE attributes for " + server + ":\n" + LdapUserSearch.AttributeDump(rootDse), LogSink.File | LogSink.Console);
                     }
@@ -81,9 +81,9 @@ namespace EvveLor
                     // Turns a naming context into a DNS name by stripping "DC=" in any case and
                     // swapping commas for dots, e.g. "DC=corp,DC=example,DC=com" becomes
                     // "corp.example.com".
-                    string dnsRoot2 = Regex.Replace(dnsRoot, @"DC=", "", RegexOptions.IgnoreCase).Replace(",", ".");
+                    string domainDnsName = Regex.Replace(ldapNamingContext, @"DC=", "", RegexOptions.IgnoreCase).Replace(",", ".");
                     string partitionsDn = @"CN=Partitions," + configurationNc;
-                    string netBIOSDomainFilter = @"(&(dnsRoot=" + dnsRoot2 + ")(nETBIOSName=*))";
+                    string netBIOSDomainFilter = @"(&(dnsRoot=" + domainDnsName + ")(nETBIOSName=*))";
 
                     List<SearchResponse> domains = LdapHelpers.SearchDirectoryPaged(connection, partitionsDn, netBIOSDomainFilter, System.DirectoryServices.Protocols.SearchScope.OneLevel, new string[] { "nETBIOSName" });
                     foreach (SearchResponse response in domains)
@@ -97,14 +97,14 @@ namespace EvveLor
                         }
                     }
 
-                    DomainName = dnsRoot2;
+                    DomainName = domainDnsName;
 
                     // baseDn is passed by ref, so a caller sending an empty string gets the naming
                     // context that was actually searched written back.
                     if (baseDn == string.Empty)
                     {
                         // Default to the DNS naming context.
-                        baseDn = dnsRoot;
+                        baseDn = ldapNamingContext;
                     }
 
                     // A base-scope read of the search root itself; it supplies Guid and confirms
@@ -139,9 +139,9 @@ namespace EvveLor
                     // by other partitions are not followed.
                     connection.SessionOptions.ReferralChasing = ReferralChasingOptions.None;
 
-                    List<SearchResponse> response2 = LdapHelpers.SearchDirectoryPaged(connection, baseDn, filter, System.DirectoryServices.Protocols.SearchScope.Subtree, new string[] { "sAMAccountName", "objectGUID" });
+                    List<SearchResponse> userResponses = LdapHelpers.SearchDirectoryPaged(connection, baseDn, filter, System.DirectoryServices.Protocols.SearchScope.Subtree, new string[] { "sAMAccountName", "objectGUID" });
 
-                    foreach (SearchResponse response in response2)
+                    foreach (SearchResponse response in userResponses)
                     {
                         foreach (SearchResultEntry result in response.Entries)
                         {

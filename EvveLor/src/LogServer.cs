@@ -135,7 +135,7 @@ namespace EvveLor
 				}
 				catch (Exception ex)
 				{
-					// Log exceptions but keep else going
+					// Log exceptions but keep going
 					Console.Out.WriteLine(ex);
 				}
 

@@ -31,11 +31,11 @@ namespace EvveLor
 			}
 			else
 			{
-				ServiceBase[] ToRun =
+				ServiceBase[] servicesToRun =
 				{
 					new Service()
 				};
-				ServiceBase.Run(ToRun);
+				ServiceBase.Run(servicesToRun);
 			}
 		}
 	}

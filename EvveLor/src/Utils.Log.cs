@@ -20,7 +20,7 @@ namespace EvveLor
         private Thread thread = null;
         private Thread threadClearLogs = null;
         private bool bStop = false;
-        private ConcurrentQueue<String> ldapsInTest = new ConcurrentQueue<string>();
+        private ConcurrentQueue<String> logQueue = new ConcurrentQueue<string>();
         private readonly object queuelock = new Object();
         private EventWaitHandle handleNotify = null;
         private EventWaitHandle handleNotifyClearLogs = null;
@@ -63,14 +63,14 @@ namespace EvveLor
             WaitHandle[] waitHandles = { handleNotify };
             while (true)
             {
-                if (!ldapsInTest.IsEmpty)
+                if (!logQueue.IsEmpty)
                 {
                     using (StreamWriter logwriter = System.IO.File.AppendText(logsdir + currentFile))
                     {
-                        while (!ldapsInTest.IsEmpty)
+                        while (!logQueue.IsEmpty)
                         {
                             string newlog = string.Empty;
-                            if (ldapsInTest.TryDequeue(out newlog))
+                            if (logQueue.TryDequeue(out newlog))
                             {
                                 logwriter.WriteLine(newlog);
                             }
@@ -185,7 +185,7 @@ namespace EvveLor
         {
             if (handleNotify != null)
             {
-                ldapsInTest.Enqueue(log);
+                logQueue.Enqueue(log);
                 handleNotify.Set();
             }
         }

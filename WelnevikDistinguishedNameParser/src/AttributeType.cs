@@ -159,7 +159,7 @@ namespace Welnevik.DistinguishedNameParser
 
             ParserState parserState = ParserState.DeterminingFormat;
             isOid = false;
-            bool firstOidCharCantBeZero = false;
+            bool componentHasLeadingZero = false;
             while (parserState != ParserState.FoundSeparator && parsingIndex < attribute.Length)
             {
                 var c = attribute[parsingIndex];
@@ -189,7 +189,7 @@ namespace Welnevik.DistinguishedNameParser
                                 // A component starting with '0' may only be followed by more zeros
                                 // until the next '.', so "1.02" is rejected while "1.0.2" is
                                 // accepted.
-                                firstOidCharCantBeZero = true;
+                                componentHasLeadingZero = true;
                             }
 
                             parserState = ParserState.SeekingOidChar;
@@ -211,7 +211,7 @@ namespace Welnevik.DistinguishedNameParser
                         {
                             if (c == '0')
                             {
-                                firstOidCharCantBeZero = true;
+                                componentHasLeadingZero = true;
                             }
 
                             parserState = ParserState.SeekingOidChar;
@@ -237,10 +237,10 @@ namespace Welnevik.DistinguishedNameParser
                             // Each new component after '.' clears the leading-zero rule;
                             // SeekingOidDigit then requires a digit, so "1..2" and a trailing "1."
                             // fail.
-                            firstOidCharCantBeZero = false;
+                            componentHasLeadingZero = false;
                             parserState = ParserState.SeekingOidDigit;
                         }
-                        else if (char.IsDigit(c) && c != '0' && firstOidCharCantBeZero)
+                        else if (char.IsDigit(c) && c != '0' && componentHasLeadingZero)
                         {
                             throw new FormatException(string.Format("Invalid OID char '{0}' at position {1}: Cannot have a non-zero number with a leading zero.", c, parsingIndex));
                         }

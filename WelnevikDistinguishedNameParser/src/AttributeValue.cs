@@ -339,10 +339,9 @@ namespace Welnevik.DistinguishedNameParser
                             // spaces and the current character are copied from the source,
                             // starting at valueEnd.
                             var subValue = valueString.Slice(valueEnd, parsingIndex - valueEnd + 1);
-                            for (int valueChar = 0; valueChar < subValue.Length; ++valueChar)
+                            for (int i = 0; i < subValue.Length; ++i)
                             {
-                                var subValueChar = subValue[valueChar];
-                                valueBuilder.Append(subValueChar);
+                                valueBuilder.Append(subValue[i]);
                             }
                         }
                         break;

@@ -114,10 +114,10 @@ namespace Welnevik.DistinguishedNameParser
         {
             // The first RDN is the leaf. Removing it gives the parent, and a single-RDN or empty
             // name has Empty as its parent.
-            int copyCount = dn.Rdns.Count;
-            return new DistinguishedName(copyCount < 2
+            int rdnCount = dn.Rdns.Count;
+            return new DistinguishedName(rdnCount < 2
                 ? ImmutableList<RelativeDistinguishedName>.Empty
-                : dn.Rdns.GetRange(1, copyCount - 1));
+                : dn.Rdns.GetRange(1, rdnCount - 1));
         }
 
         /// <summary>
@@ -179,7 +179,7 @@ namespace Welnevik.DistinguishedNameParser
                 dnBuilder[dnBuilder.Length - 1] = ',';
             }
 
-            // Don't leave a trailing +/, if we added relative marks.
+            // Don't leave a trailing ',' if we added any RDNs.
             if (rdns.Count > 0)
             {
                 dnBuilder.Remove(dnBuilder.Length - 1, 1);

@@ -10,11 +10,11 @@ namespace Welnevik.DistinguishedNameParser
 
         internal static bool IsAsciiLetter(this char c)
         {
-            int lc = (int)c;
+            int lc = c;
             // Setting bit 0x20 folds ASCII uppercase into lowercase, so one range check covers
             // both cases.
             lc |= 0x20;
-            return lc >= (int)'a' && lc <= (int)'z';
+            return lc >= 'a' && lc <= 'z';
         }
 
         internal static bool IsLdapV2Whitespace(this char c) => c == '\r' || c == ' ';

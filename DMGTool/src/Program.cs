@@ -36,8 +36,8 @@ namespace DMGTool
             {
                 DebugLog("RebuildDMG");
                 
-                DirectoryInfo tmpDir = new DirectoryInfo(sourceFolder);
-                if (!tmpDir.Exists)
+                DirectoryInfo sourceDir = new DirectoryInfo(sourceFolder);
+                if (!sourceDir.Exists)
                 {
                     DebugLog("RebuildDMG The source directory doesn't exist!");
                     return false;
@@ -50,7 +50,7 @@ namespace DMGTool
                 builder.VolumeIdentifier = volumeLabel;
 
                 DebugLog("RebuildDMG 3");
-                PopulateFromFolder(builder, tmpDir, tmpDir.FullName);
+                PopulateFromFolder(builder, sourceDir, sourceDir.FullName);
 
                 DebugLog("RebuildDMG 4");
                 // Build writes the ISO 9660 image to this path. Despite the parameter name, it is
@@ -153,7 +153,7 @@ namespace DMGTool
                 disk = VirtualDisk.OpenDisk(sourceDmg, "DMG", FileAccess.Read, "", "");
                 volManMac.AddDisk(disk);
 
-                //Print out all the files in the DMG - Handles case when the DMG contains serval file systems (partitions)
+                //Print out all the files in the DMG - Handles case when the DMG contains several file systems (partitions)
                 foreach (LogicalVolumeInfo lvInfo in volManMac.GetLogicalVolumes())
                 {
                     // Volumes that could not be read are skipped so that the remaining ones can
@@ -178,8 +178,8 @@ namespace DMGTool
                 DebugLog("OpenDMG 3");
                 // Extraction reads only the first file system listed above, so only the paths
                 // listed from it are extracted; the other volumes are listed only.
-                DiscUtils.FileSystemInfo fsInfo2 = FileSystemManager.DetectFileSystems(vol)[0];
-                fs = fsInfo2.Open(vol);
+                DiscUtils.FileSystemInfo firstFsInfo = FileSystemManager.DetectFileSystems(vol)[0];
+                fs = firstFsInfo.Open(vol);
                 foreach (string str in files.GetRange(0, firstFileSystemPaths))
                 {
                     if (isPathValid(str))
@@ -193,10 +193,9 @@ namespace DMGTool
                         //It is a directory, so just create it
                         if (str.EndsWith(@"\"))
                         {
-                            String dirname = target;
                             try
                             {
-                                Directory.CreateDirectory(dirname);
+                                Directory.CreateDirectory(target);
                             }
                             catch (Exception ex)
                             {
@@ -211,7 +210,7 @@ namespace DMGTool
                                 sFile = fs.OpenFile(str, FileMode.Open, FileAccess.Read);
                                 if (sFile != null)
                                 {
-                                    //Extracting the file to the local file sidtem
+                                    //Extracting the file to the local file system
                                     DebugLog(String.Format("Extracting {0} -> {1}", str, target));
                                     using (FileStream fileToWriteTo = new FileStream(target, FileMode.Create, FileAccess.ReadWrite))
                                     {

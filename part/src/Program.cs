@@ -64,6 +64,6 @@ public class Program
             return 0;
         }
         else
-            return -1;  // This is a failure return but it isn't an exception per say because the function wasn't called with parameters
+            return -1;  // This is a failure return but it isn't an exception per se because the function wasn't called with parameters
     }
 }
